@@ -1,0 +1,54 @@
+using System;
+using System.Globalization;
+using SolsaTo.Data;
+using Microsoft.Maui.Controls;
+
+namespace SolsaTo.Converters
+{
+    public class DecimalSeparatorConverter : IValueConverter
+    {
+        /// <summary>
+        /// Decimals show grouped with up to two decimals; zero with the "true" parameter becomes
+        /// empty.
+        /// </summary>
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            if (value is decimal)
+            {
+                var radius = (decimal)value;
+                if (parameter != null && parameter.ToString().ToLower().Equals("true"))
+                {
+                    if (radius == 0)
+                    {
+                        return "";
+                    }
+
+                    // The result is discarded; the return below formats the same way.
+                    radius.ToString("#,###.##");
+                }
+                // "#,###.##" prints 0 as an empty string and 0.5 as ".5", with no leading zero.
+                return radius.ToString("#,###.##");
+            }
+            else if (value is int)
+            {
+                return ((int)value).ToString("g");
+            }
+            else
+            {
+                return "";
+            }
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            if (parameter != null && parameter.ToString().ToLower().Equals("true"))
+            {
+                // Empty input becomes 0 only with the "true" parameter; otherwise decimal.Parse
+                // throws on it.
+                if (string.IsNullOrEmpty(value.ToString())) return 0;
+            }
+            // Parses in the current thread culture, not the culture argument.
+            return decimal.Parse(value.ToString());
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace SolsaTo
+{
+    public class TimeoutException : Exception
+    {
+        public TimeoutException(string msg) : base(msg)
+        {
+
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace SolsaTo.ViewModels
+{
+    public class CorssTunnelViewModel : BaseViewModel
+    {
+        public CorssTunnelViewModel()
+        {
+
+        }
+    }
+}
