@@ -47,6 +47,7 @@ namespace SolsaTo
                 DependencyService.Register<DependencyServices.Localize>();
                 DependencyService.Register<DependencyServices.AppVersion>();
                 DependencyService.Register<DependencyServices.ClearCookies>();
+                DependencyService.Register<DependencyServices.FullScreen>();
                 FileCache.Barrel.Init();
                 ApplyLanguage();
 
@@ -91,6 +92,10 @@ namespace SolsaTo
             try
             {
                 base.OnStart();
+                if (!Config.DisableBackgroundJob)
+                {
+                    new Droid.SurgeNotificationService().StartService();
+                }
                 if (Config.UserName.SafeEquals("demo", true))
                 {
                     RuntimeConfig.IsGhost = true;

@@ -597,6 +597,18 @@ namespace SolsaTo
             set { Preferences.Set("DriverApiBaseUrl", value); }
         }
 
+        public string UberLoginBaseUrl
+        {
+            get { return Preferences.Get("UberLoginBaseUrl", "https://login.uber.com"); }
+            set { Preferences.Set("UberLoginBaseUrl", value); }
+        }
+
+        public string UberApiBaseUrl
+        {
+            get { return Preferences.Get("UberApiBaseUrl", "https://api.uber.com"); }
+            set { Preferences.Set("UberApiBaseUrl", value); }
+        }
+
         public DateTime DriverApiBaseUrlLastCheckTime
         {
             get { return Preferences.Get("DriverApiBaseUrlLastCheckTime", DateTime.MinValue); }

@@ -298,6 +298,8 @@ namespace SolsaTo
             }
         }
 
+        public static void TrackError(this Exception e) => Helpers.Utils.TrackError(e);
+
         public static string ToEnSTring(this double value)
         {
             // en-US forces a '.' decimal separator whatever the device culture.

@@ -349,7 +349,7 @@ public partial class MainPage : ContentPage
 
 
             PurchaseHelper ph = new PurchaseHelper();
-            var result = await ph.RestorePurchase();
+            var result = await ph.RestorePurchase(false);
             // The check time is stamped whether or not any purchase comes back.
             App.Config.LastPremiumCheckTime = DateTime.Now;
             if (result == null)

@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Converters;
 using CommunityToolkit.Maui.Views;
 using Plugin.InAppBilling;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using Acr.UserDialogs;
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using Maui.GoogleMaps;
-using Maui.GoogleMaps.Configuration;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Dispatching;
@@ -17,6 +16,7 @@ using SolsaTo.Resx;
 using SolsaTo.ViewModels;
 using SolsaTo.Views;
 using Microsoft.Maui.Animations;
+using static Microsoft.Maui.Controls.PlatformConfiguration.iOSSpecific.Page;
 
 namespace SolsaTo;
 

@@ -33,10 +33,10 @@ namespace SolsaTo
             await toast.Show();
         }
 
-        public static async Task<string> Prompt(string title, string message, InputType inputType, string placeHolder = "")
+        public static async Task<string> Prompt(string text, string message, InputType inputType, string placeholder = "")
         {
-            // The title argument is not passed on. Null is sent where the title would go.
-            var iPrompt = await UserDialogs.Instance.PromptAsync(message, null, Resx.AppResources.TEXT_OK, Resx.AppResources.TEXT_CANCEL, placeHolder, inputType);
+            // The text argument is not passed on. Null is sent where the title would go.
+            var iPrompt = await UserDialogs.Instance.PromptAsync(message, null, Resx.AppResources.TEXT_OK, Resx.AppResources.TEXT_CANCEL, placeholder, inputType);
             // The 500 ms delay lets the dialog finish closing before the caller continues.
             await Task.Delay(500);
             if (iPrompt.Ok)
@@ -46,14 +46,14 @@ namespace SolsaTo
             return "";
         }
 
-        public static async Task<string> Prompt(string title, string message, InputType inputType, int maxLength, bool cancelable = true)
+        public static async Task<string> Prompt(string title, string message, InputType inputType, int maxLength, bool cancel = true)
         {
             var prompt_options = new PromptConfig();
             prompt_options.SetTitle(title);
             prompt_options.SetMessage(message);
             prompt_options.SetInputMode(inputType);
             prompt_options.SetMaxLength(maxLength);
-            prompt_options.IsCancellable = cancelable;
+            prompt_options.IsCancellable = cancel;
             prompt_options.SetOkText(Resx.AppResources.TEXT_OK);
             prompt_options.SetCancelText(Resx.AppResources.TEXT_CANCEL);
 

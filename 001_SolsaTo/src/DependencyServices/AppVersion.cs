@@ -4,6 +4,7 @@ using Android.Content.PM;
 using Android.Views;
 using SolsaTo.Data;
 using Android.Webkit;
+using Application = Android.App.Application;
 
 namespace SolsaTo.DependencyServices
 {

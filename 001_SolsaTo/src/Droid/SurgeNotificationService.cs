@@ -11,6 +11,7 @@ using SolsaTo.Data;
 using SolsaTo.DependencyServices;
 using SolsaTo.Droid;
 using SolsaTo.Helpers;
+using CommunityToolkit.Mvvm.Messaging;
 
 namespace SolsaTo.Droid
 {

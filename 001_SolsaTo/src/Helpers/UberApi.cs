@@ -39,7 +39,7 @@ public class UberApi : BaseApi
     public async Task<UberToken> GetAccessToken()
     {
         var responseString = String.Empty;
-        var url = "https://login.uber.com/oauth/v2/token";
+        var url = $"{App.Config.UberLoginBaseUrl}/oauth/v2/token";
         long ts_started = DateTimeOffset.Now.ToUnixTimeMilliseconds();
         try {
             var httpClient = GetHttpClient();
@@ -84,7 +84,7 @@ public class UberApi : BaseApi
     public async Task<UberToken> RefreshAccessToken()
     {
         var responseString = String.Empty;
-        var url = "https://login.uber.com/oauth/v2/token";
+        var url = $"{App.Config.UberLoginBaseUrl}/oauth/v2/token";
         long ts_started = DateTimeOffset.Now.ToUnixTimeMilliseconds();
         try {
             var httpClient = GetHttpClient();
@@ -124,7 +124,7 @@ public class UberApi : BaseApi
     {
         var responseString = String.Empty;
         try {
-            var url = "https://login.uber.com/oauth/v2/revoke";
+            var url = $"{App.Config.UberLoginBaseUrl}/oauth/v2/revoke";
             var httpClient = GetHttpClient();
             long ts_started = DateTimeOffset.Now.ToUnixTimeMilliseconds();
             var content = new List<KeyValuePair<string, string>>();
@@ -156,7 +156,7 @@ public class UberApi : BaseApi
     public async Task<UberProfile> GetProfile()
     {
         var responseString = String.Empty;
-        var url = "https://api.uber.com/v1.2/me";
+        var url = $"{App.Config.UberApiBaseUrl}/v1.2/me";
         long ts_started = DateTimeOffset.Now.ToUnixTimeMilliseconds();
         try {
             var httpClient = GetHttpClient();
@@ -197,9 +197,9 @@ public class UberApi : BaseApi
         long ts_started = DateTimeOffset.Now.ToUnixTimeMilliseconds();
         // The coordinates are formatted with the current culture, so a locale using a comma as
         // decimal separator changes the query string.
-        var url = string.Format("https://api.uber.com/v1.2/estimates/price?start_latitude={0}&start_longitude={1}&end_latitude={2}&end_longitude={3}",
+        var url = string.Format("{4}/v1.2/estimates/price?start_latitude={0}&start_longitude={1}&end_latitude={2}&end_longitude={3}",
         lat, lon,
-            lat + 0.001, lon + 0.001);
+            lat + 0.001, lon + 0.001, App.Config.UberApiBaseUrl);
 
         try {
             retries++;

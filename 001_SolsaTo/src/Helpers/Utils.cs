@@ -1,6 +1,5 @@
 using Acr.UserDialogs;
 using Android;
-using CommunityToolkit.Maui.Core.Primitives;
 using Maui.GoogleMaps;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

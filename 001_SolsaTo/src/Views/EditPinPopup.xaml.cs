@@ -3,10 +3,7 @@ using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Maui.Views;
 using Maui.GoogleMaps;
 using Microsoft.Maui.Platform;
-using SolsaTo.Exceptions;
-using SolsaTo.Model;
 using SolsaTo.Resx;
-using SolsaTo.Utils;
 using SolsaTo.ViewModels;
 
 

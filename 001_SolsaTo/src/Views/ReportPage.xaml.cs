@@ -88,7 +88,7 @@ public partial class ReportPage : Popup
     {
         try
         {
-            if (vm.EditMode == Enums.EditMode.New)
+            if (vm.EditMode == ReportEventViewModel.Mode.New)
             {
                 result = await vm.SaveNew();
             }
