@@ -14,6 +14,8 @@ if (!string.IsNullOrEmpty(server))
     phone.Preferences.Set("DriverApiBaseUrl", server + "/DriverApi");
     phone.Preferences.Set("DriverApiBaseUrlLastCheckTime", DateTime.Now.AddYears(1));
 }
+if (Environment.GetEnvironmentVariable("SOLSATO_USER") is { Length: > 0 } user)
+    phone.Preferences.Set("UserName", user);
 if (Environment.GetEnvironmentVariable("SOLSATO_GPS") is { Length: > 0 } gps)
 {
     var p = gps.Split(',');
