@@ -102,6 +102,13 @@ namespace Android
             public IReadOnlyCollection<Service> RunningServices { get { lock (running) return running.Values.ToList(); } }
 
             internal void Stopped(Service service) { lock (running) running.Remove(service.GetType()); }
+
+            /// <summary>Ends every running service, as Android does when the app's process is killed.</summary>
+            public void StopAllServices()
+            {
+                foreach (var service in RunningServices) service.OnDestroy();
+                lock (running) running.Clear();
+            }
         }
     }
 
