@@ -37,6 +37,8 @@ public partial class MainPage : ContentPage
     {
         On<Microsoft.Maui.Controls.PlatformConfiguration.iOS>().SetUseSafeArea(true);
         InitializeComponent();
+        lstGroups.ItemTemplate = CreateGroupTemplate();
+        lstBasePrice.ItemTemplate = LoadDataTemplate();
 
         vm = new MainViewModel();
         vm.InitLanguages();

@@ -146,7 +146,14 @@ public sealed class Phone
         {
             var top = Top;
             var list = new List<string> { $"== {top.GetType().Name} {top.Title}".TrimEnd() };
-            foreach (var element in Visible(top)) { var line = Describe(element); if (line != null) list.Add("  " + line); }
+            var names = top.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+                .Where(f => typeof(Element).IsAssignableFrom(f.FieldType)).Select(f => (f.Name, Value: f.GetValue(top))).Where(f => f.Value != null)
+                .GroupBy(f => f.Value).ToDictionary(g => g.Key, g => g.First().Name);
+            foreach (var element in Visible(top))
+            {
+                var line = element is IMapSurface map ? $"map {names.GetValueOrDefault(element)}: {string.Join("; ", map.PinLabels)}" : Describe(element);
+                if (line != null) list.Add("  " + line);
+            }
             return list;
         });
         if (Screen.Echo) foreach (var l in lines) Console.WriteLine(l);
@@ -155,7 +162,6 @@ public sealed class Phone
 
     static string Describe(Element e) => e switch
     {
-        IMapSurface map => $"map {((Element)map).StyleId}: {string.Join("; ", map.PinLabels)}",
         Button b => $"button: {b.Text}",
         Entry en => $"entry: {en.Text} ({en.Placeholder})",
         Switch sw => $"switch: {(sw.IsToggled ? "on" : "off")}",
@@ -207,7 +213,7 @@ public sealed class Phone
         }
     }
 
-    IEnumerable<Element> Everything() => UiThread.Current.Invoke(() => Visible(Top).ToList());
+    List<Element> Everything() => UiThread.Current.Invoke(() => Visible(Top).ToList());
 
     Element Find(string target)
     {
@@ -272,10 +278,16 @@ public sealed class Phone
         Settle();
     }
 
-    /// <summary>Sets a switch, slider, entry, picker (index or text) found by name or by row text.</summary>
+    /// <summary>Sets a switch, slider, entry, picker (index or text) found by its name or text; a label's
+    /// text stands for the entry that follows it.</summary>
     public void Set(string target, string value)
     {
         var element = Find(target);
+        if (element is Label)
+        {
+            var all = Everything();
+            element = all.Skip(all.IndexOf(element)).OfType<Entry>().First();
+        }
         UiThread.Current.Invoke(() =>
         {
             switch (element)

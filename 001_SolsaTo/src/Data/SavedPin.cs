@@ -239,16 +239,16 @@ namespace SolsaTo.Data
                 return 0;
             }
 
-            // When both are "My Location" this returns -1 either way, so the order between them is
+            // When both are "My Location" this returns 1 either way, so the order between them is
             // not consistent.
             if (pin.IsMyLocation())
             {
-                return -1;
+                return 1;
             }
 
             if (this.IsMyLocation())
             {
-                return 1;
+                return -1;
             }
 
             int rt = 0;

@@ -230,6 +230,7 @@ namespace SolsaTo.Helpers
                     var helper = new PurchaseHelper();
                     var purchases = await helper.RestorePurchase(true);
                     await helper.CheckPurchaseAndSavePurchaseBags(purchases);
+                    App.Config.LastPremiumCheckTime = DateTime.Now;
                 }
             }
             catch (Exception ex)
