@@ -47,6 +47,7 @@ public sealed class Phone
         SetPlatform(typeof(DeviceInfo), new DeviceFacts());
         SetPlatform(typeof(Launcher), new DeviceLauncher());
         SetPlatform(typeof(MediaPicker), new DeviceMediaPicker());
+        DependencyService.RegisterSingleton<IFontNamedSizeService>(new FontSizes());
         Current = this;
     }
 
@@ -231,6 +232,7 @@ public sealed class Phone
         Button b => b.Text,
         Label l => l.Text,
         RadioButton r => r.Content?.ToString(),
+        Entry en => en.Placeholder,
         _ => null
     };
 
@@ -283,10 +285,13 @@ public sealed class Phone
     public void Set(string target, string value)
     {
         var element = Find(target);
-        if (element is Label)
+        if (element is Label label)
         {
-            var all = Everything();
-            element = all.Skip(all.IndexOf(element)).OfType<Entry>().First();
+            // The control that follows the label in its layout, else the one beside it.
+            var siblings = UiThread.Current.Invoke(() => Visible(label.Parent).ToList());
+            bool Settable(Element e) => e is Entry or Switch or Slider or Picker;
+            element = siblings.Skip(siblings.IndexOf(label)).FirstOrDefault(Settable) ?? siblings.FirstOrDefault(Settable)
+                ?? throw new InvalidOperationException($"No control beside \"{target}\"");
         }
         UiThread.Current.Invoke(() =>
         {
@@ -308,8 +313,29 @@ public sealed class Phone
         var all = Everything();
         UiThread.Current.Invoke(() =>
         {
-            var row = all.OfType<View>().Where(v => v.Parent is ItemsView).First(r => Visible(r).Any(e => Text(e)?.Contains(rowText, StringComparison.OrdinalIgnoreCase) == true));
+            var row = Row(all, rowText);
             Visible(row).OfType<Switch>().ElementAt(index).IsToggled = on;
+        });
+        Settle();
+    }
+
+    /// <summary>The list row showing exactly the text, else the first one containing it.</summary>
+    View Row(List<Element> all, string rowText)
+    {
+        var rowsShown = all.OfType<View>().Where(v => v.Parent is ItemsView).ToList();
+        return rowsShown.FirstOrDefault(r => Visible(r).Any(e => Text(e) == rowText))
+            ?? rowsShown.FirstOrDefault(r => Visible(r).Any(e => Text(e)?.Contains(rowText, StringComparison.OrdinalIgnoreCase) == true))
+            ?? throw new InvalidOperationException($"No row showing \"{rowText}\"");
+    }
+
+    /// <summary>Picks an entry of the picker in the list row that shows the row text.</summary>
+    public void SetRowPicker(string rowText, int index)
+    {
+        var all = Everything();
+        UiThread.Current.Invoke(() =>
+        {
+            var row = Row(all, rowText);
+            Visible(row).OfType<Picker>().First().SelectedIndex = index;
         });
         Settle();
     }
@@ -347,6 +373,16 @@ public sealed class Phone
     {
         Dialogs.Answer(text);
         Settle();
+    }
+
+    /// <summary>The phone's named font sizes ("Small", "Large", ...).</summary>
+    sealed class FontSizes : IFontNamedSizeService
+    {
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+        {
+            NamedSize.Micro => 10, NamedSize.Small or NamedSize.Caption => 12, NamedSize.Medium => 16,
+            NamedSize.Large or NamedSize.Header => 20, NamedSize.Title => 24, NamedSize.Subtitle => 18, _ => 14
+        };
     }
 
     /// <summary>The app's services, with the dialog windows a platform would give.</summary>

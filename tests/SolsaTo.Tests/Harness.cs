@@ -36,6 +36,7 @@ public sealed class Harness : IDisposable
     public Harness(bool signedIn = true, string userName = null, Action<Phone> prefs = null, bool gps = true)
     {
         File.Delete(Server.SurgeFile);
+        Server.Reset();
         Screen.Clear();
         Android.App.Application.Context.StopAllServices();
         WeakReferenceMessenger.Default.Reset();
@@ -109,6 +110,9 @@ public sealed class Harness : IDisposable
         App.Config.SavePins();
         return pin;
     });
+
+    /// <summary>True when the page on top is T, or a popup T shown as a modal page.</summary>
+    public bool Showing<T>() => Phone.Top is T || (Phone.Top as ContentPage)?.Content is T;
 
     public MainPage Main => (MainPage)Phone.Top;
 

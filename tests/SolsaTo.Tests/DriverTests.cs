@@ -1,0 +1,85 @@
+using DeviceStandIn;
+using Maui.GoogleMaps;
+using SolsaTo.Data;
+using SolsaTo.Helpers;
+using SolsaTo.Views;
+
+namespace SolsaTo.Tests;
+
+public class DriverTests
+{
+    static bool Online(string rider) => Harness.Server.Drivers.TryGetValue(rider, out var d) && (bool)d["Online"];
+
+    /// <summary>Reports a road event through the app's own driver-service client.</summary>
+    static string Report(string type, double lat, double lon, Stream attachment = null)
+    {
+        var before = Harness.Server.Events.Keys.ToHashSet();
+        Assert.True(new DriverAPI().Report(new ReportingEvent { Type = type, Latitude = lat, Longitude = lon, Description = type + " here" }, attachment).Result);
+        return Harness.Server.Events.Keys.Single(k => !before.Contains(k));
+    }
+
+    [Fact]
+    public void J8_going_online_uploads_the_location_and_going_offline_sends_offline()
+    {
+        using var h = new Harness();
+        h.Phone.Set("Offline", "on");
+        h.Phone.WaitFor(() => Online(Harness.Server.RiderId), what: "location uploaded");
+        var driver = Harness.Server.Drivers[Harness.Server.RiderId];
+        Assert.Equal(Harness.Lat, (double)driver["Latitude"]);
+        Assert.Equal(new Geohash.Geohasher().Encode(Harness.Lat, Harness.Lon, 6), (string)driver["Geohash6"]);
+        Assert.Equal("HK", (string)driver["Country"]);
+        Assert.Contains(h.Phone.Show(), l => l == "  label: Online");
+
+        h.Phone.Set("Online", "off");
+        h.Phone.WaitFor(() => !Online(Harness.Server.RiderId), what: "offline sent");
+    }
+
+    [Fact]
+    public void J15_drivers_nearby_are_premium_and_show_grouped_by_geohash_at_low_zoom()
+    {
+        using var h = new Harness(prefs: p => p.Preferences.Set("DriverMapZoomLevel", 11.0));
+        h.Phone.Set("Offline", "on");
+        h.Phone.WaitFor(() => Online(Harness.Server.RiderId), what: "online");
+        var eventId = Report("Roadblock", Harness.Lat + 0.002, Harness.Lon);
+        h.Phone.Tap("Drivers");
+        h.Phone.Tap("Load drivers");
+        h.WaitShown("[sheet] This is a premium feature.");
+        h.Phone.Answer(Dialogs.CancelAnswer);
+
+        h.GivePremium();
+        h.Phone.Tap("Load drivers");
+        h.Phone.WaitFor(() => h.Main.BindingContext is ViewModels.MainViewModel vm && vm.TotalOnlineDrivers == 1, what: "one driver");
+        var map = h.Map("mapDrivers");
+        h.Phone.WaitFor(() => map.Pins.Count == 2, what: "cluster and event pins");
+        var cluster = Harness.Ui(() => map.Pins.First(p => p.Tag == null));
+        Assert.Equal("1", ((BindingPinView)cluster.Icon.View).Display);
+        var box = new Geohash.Geohasher().GetBoundingBox(new Geohash.Geohasher().Encode(Harness.Lat, Harness.Lon, 5));
+        Assert.Equal((box.MinLat + box.MaxLat) / 2, cluster.Position.Latitude, 6);
+        Assert.Equal(eventId, Harness.Ui(() => ((ReportingEvent)map.Pins.Single(p => p.Tag != null).Tag).Id));
+
+        h.Phone.Drag("mapDrivers", Harness.Lat, Harness.Lon, 15);
+        Assert.Contains(map.Pins, p => p.Label == Harness.Server.RiderEmail && p.Icon.BundleName == "car32");
+    }
+
+    [Fact]
+    public void J16_a_road_event_is_reported_with_type_and_text_and_too_far_a_press_is_refused()
+    {
+        using var h = new Harness();
+        h.Phone.Tap("Drivers");
+        h.Phone.LongPress("mapDrivers", Harness.Lat + 0.02, Harness.Lon);
+        h.WaitShown("You can only report events within 1 km of your position.");
+
+        h.Phone.Tap("Report");
+        h.Phone.WaitFor(() => h.Showing<ReportPage>(), what: "report page");
+        h.Phone.Tap("Roadblock");
+        h.Phone.Set("Description (optional)", "Police check");
+        // Attaching a photo asks for the camera permission, which this device stand-in can't answer.
+        h.Phone.Tap("\uf030");
+        h.Phone.Tap("OK");
+        h.WaitShown("Thank you for your report!");
+        var evt = Harness.Server.Events.Values.Single(e => (string)e["Description"] == "Police check");
+        Assert.Equal("Roadblock", (string)evt["Type"]);
+        Assert.Equal(Harness.Lat, (double)evt["Latitude"]);
+        Assert.False((bool)evt["HasAttachment"]);
+    }
+}
