@@ -94,7 +94,8 @@ public class UserDialogs : IUserDialogs
             var chosen = await Page.DisplayActionSheet(config.Title, config.Cancel?.Text, null, config.Options.Select(o => o.Text).ToArray());
             if (cts.IsCancellationRequested) return;
             var option = config.Options.FirstOrDefault(o => o.Text == chosen) ?? (chosen == config.Cancel?.Text ? config.Cancel : null);
-            option?.Action?.Invoke();
+            // Run as the platform's click callback would be: on its own, outside this wait.
+            if (option?.Action != null) Page.Dispatcher.Dispatch(option.Action);
         });
         return cts;
     }

@@ -84,8 +84,12 @@ public sealed class Phone
     {
         if (page == null) return;
         if (page.Handler == null) page.Handler = new DeviceHandler(context);
-        foreach (var child in page.Navigation.NavigationStack.Where(p => p != null && p != page)) Attach(child);
-        if (page is NavigationPage nav) { nav.Pushed -= OnPushed; nav.Pushed += OnPushed; }
+        if (page is NavigationPage nav)
+        {
+            foreach (var child in nav.Navigation.NavigationStack.Where(p => p != null && p.Handler == null)) Attach(child);
+            nav.Pushed -= OnPushed;
+            nav.Pushed += OnPushed;
+        }
         foreach (var web in page.GetVisualTreeDescendants().OfType<WebView>().Where(w => w.Handler == null)) web.Handler = new DeviceHandler(context);
     }
 
@@ -219,7 +223,7 @@ public sealed class Phone
     Element Find(string target)
     {
         var top = Top;
-        var named = UiThread.Current.Invoke(() => top.FindByName(target) as Element);
+        var named = UiThread.Current.Invoke(() => top.FindByName(target) as Element ?? ((top as ContentPage)?.Content as Element)?.FindByName(target) as Element);
         if (named != null) return named;
         var all = Everything();
         return all.FirstOrDefault(e => Text(e) == target)

@@ -83,3 +83,63 @@ public class DriverTests
         Assert.False((bool)evt["HasAttachment"]);
     }
 }
+
+public class EventTests
+{
+    static string Report(string type, double lat, double lon, Stream attachment = null)
+    {
+        var before = Harness.Server.Events.Keys.ToHashSet();
+        Assert.True(new DriverAPI().Report(new ReportingEvent { Type = type, Latitude = lat, Longitude = lon, Description = type + " here" }, attachment).Result);
+        return Harness.Server.Events.Keys.Single(k => !before.Contains(k));
+    }
+
+    [Fact]
+    public void J17_an_event_pin_opens_the_report_which_is_verified_once_and_its_photo_opens_full_screen()
+    {
+        using var h = new Harness();
+        h.GivePremium();
+        var id = Report("Accident", Harness.Lat + 0.002, Harness.Lon, new MemoryStream(new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }));
+        h.Phone.Tap("Drivers");
+        h.Phone.WaitFor(() => h.Map("mapDrivers").Pins.Any(p => p.Label == "Accident"), what: "event pin");
+        h.Phone.TapPin("mapDrivers", "Accident");
+        h.Phone.WaitFor(() => h.Showing<ReportPage>(), what: "report page");
+        var shown = h.Phone.Show();
+        Assert.Contains("  label: Accident here", shown);
+        Assert.Contains("  label: just now", shown);
+
+        h.Phone.Tap("img");
+        h.Phone.WaitFor(() => h.Phone.Top is PhotoViewer, what: "photo viewer");
+        Assert.True(Android.App.Activity.Current.Window.Flags.HasFlag(Android.Views.WindowManagerFlags.Fullscreen));
+        h.Phone.Tap("photo");
+        h.Phone.WaitFor(() => h.Showing<ReportPage>(), what: "report page again");
+        Assert.False(Android.App.Activity.Current.Window.Flags.HasFlag(Android.Views.WindowManagerFlags.Fullscreen));
+
+        h.Phone.Tap("Still there");
+        h.WaitShown("Thank you for your report!");
+        Assert.Equal(1, (int)Harness.Server.Events[id]["Verify"]);
+        h.Phone.TapPin("mapDrivers", "Accident");
+        h.Phone.WaitFor(() => h.Showing<ReportPage>(), what: "report page");
+        h.Phone.Tap("Not there");
+        Assert.Equal(0, (int)Harness.Server.Events[id]["Dispute"]);
+        Assert.True(h.Showing<ReportPage>());
+    }
+
+    [Fact]
+    public void J18_alerts_notify_up_to_three_new_events_within_a_kilometre_each_once()
+    {
+        using var h = new Harness();
+        for (int i = 1; i <= 4; i++) Report("Roadblock", Harness.Lat + 0.001 * i, Harness.Lon);
+        Report("Ticket", Harness.Lat + 0.05, Harness.Lon);
+        int Notified() => Screen.Lines.Count(l => l.StartsWith("[notification] Roadblock"));
+        h.Phone.Tap("Drivers");
+        h.Phone.Tap("Check alerts");
+        h.Phone.WaitFor(() => Notified() == 3, what: "three alerts");
+        Assert.True(Screen.Lines.Any(l => l.StartsWith("[notification] Roadblock 111 m away | Reported at") && l.Contains("Street near 22.3010, 114.1700")), string.Join("\n", Screen.Lines));
+        h.Phone.Tap("Check alerts");
+        h.Phone.WaitFor(() => Notified() == 4, what: "the fourth alert");
+        h.Phone.Tap("Check alerts");
+        h.Phone.Settle(1000);
+        Assert.Equal(4, Notified());
+        Assert.DoesNotContain(Screen.Lines, l => l.StartsWith("[notification] Ticket"));
+    }
+}
