@@ -210,8 +210,8 @@ public sealed class Phone
                 var t = template is DataTemplateSelector selector ? selector.SelectTemplate(item, list) : template;
                 var content = t.CreateContent();
                 view = content as View ?? (content as ViewCell)?.View;
-                view.Parent = list;
                 view.BindingContext = item;
+                view.Parent = list;
                 made[item] = view;
             }
             yield return view;

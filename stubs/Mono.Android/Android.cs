@@ -51,7 +51,8 @@ namespace Android
         {
             public PackageInfo GetPackageInfo(string packageName, int flags)
             {
-                var assembly = System.Reflection.Assembly.GetEntryAssembly()?.GetName();
+                // The installed package is the running MAUI app.
+                var assembly = (Microsoft.Maui.Controls.Application.Current?.GetType().Assembly ?? System.Reflection.Assembly.GetEntryAssembly())?.GetName();
                 var version = assembly?.Version ?? new Version(1, 0, 0, 0);
                 return new PackageInfo { VersionName = $"{version.Major}.{version.Minor}.{version.Build}", VersionCode = Math.Max(version.Revision, 1) };
             }
