@@ -134,9 +134,9 @@ public class EventTests
         h.Phone.Tap("Drivers");
         h.Phone.Tap("Check alerts");
         h.Phone.WaitFor(() => Notified() == 3, what: "three alerts");
-        Assert.True(Screen.Lines.Any(l => l.StartsWith("[notification] Roadblock 111 m away | Reported at") && l.Contains("Street near 22.3010, 114.1700")), string.Join("\n", Screen.Lines));
         h.Phone.Tap("Check alerts");
         h.Phone.WaitFor(() => Notified() == 4, what: "the fourth alert");
+        Assert.True(Screen.Lines.Any(l => l.StartsWith("[notification] Roadblock 111 m away | Reported at") && l.Contains("Street near 22.3010, 114.1700")), string.Join("\n", Screen.Lines));
         h.Phone.Tap("Check alerts");
         h.Phone.Settle(1000);
         Assert.Equal(4, Notified());
