@@ -12,8 +12,6 @@ public static class Browser
 
     static HttpClient NewClient() => new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = cookies, UseCookies = true }) { Timeout = TimeSpan.FromSeconds(15) };
 
-    public static int CookieCount => cookies.Count;
-
     public static void ClearCookies()
     {
         cookies = new CookieContainer();

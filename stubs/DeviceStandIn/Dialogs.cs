@@ -13,9 +13,6 @@ public static class Dialogs
     static readonly Queue<string> answers = new();
     static readonly List<(string Text, TaskCompletionSource<string> Answer)> open = new();
 
-    /// <summary>Dialogs waiting for an answer, oldest first.</summary>
-    public static IReadOnlyList<string> Open { get { lock (open) return open.Select(d => d.Text).ToList(); } }
-
     /// <summary>Answers the oldest open dialog, or keeps the answer for the next one.</summary>
     public static void Answer(string text)
     {

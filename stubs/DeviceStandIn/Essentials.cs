@@ -123,7 +123,7 @@ public sealed class DeviceGeocoding : IGeocoding
 public sealed class DeviceConnectivity : IConnectivity
 {
     public IEnumerable<ConnectionProfile> ConnectionProfiles => new[] { ConnectionProfile.WiFi };
-    public NetworkAccess NetworkAccess { get; set; } = NetworkAccess.Internet;
+    public NetworkAccess NetworkAccess => NetworkAccess.Internet;
     public event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged;
 }
 

@@ -24,7 +24,6 @@ public sealed class Phone
     public DevicePreferences Preferences { get; }
     public DeviceGeolocation Gps { get; } = new();
     public DeviceGeocoding Geocoding { get; } = new();
-    public DeviceConnectivity Network { get; } = new();
     public Application App { get; private set; }
     public Window Window { get; private set; }
     IMauiContext context;
@@ -43,7 +42,7 @@ public sealed class Phone
         SetPlatform(typeof(FileSystem), new DeviceFileSystem(Folder));
         SetPlatform(typeof(Geolocation), Gps);
         SetPlatform(typeof(Microsoft.Maui.Devices.Sensors.Geocoding), Geocoding);
-        SetPlatform(typeof(Connectivity), Network);
+        SetPlatform(typeof(Connectivity), new DeviceConnectivity());
         SetPlatform(typeof(DeviceInfo), new DeviceFacts());
         SetPlatform(typeof(Launcher), new DeviceLauncher());
         SetPlatform(typeof(MediaPicker), new DeviceMediaPicker());
@@ -365,12 +364,6 @@ public sealed class Phone
         var m = Map(map);
         UiThread.Current.Invoke(() => m.Drag(latitude, longitude, zoom));
         Settle();
-    }
-
-    public IReadOnlyList<string> Pins(string map)
-    {
-        var m = Map(map);
-        return UiThread.Current.Invoke(() => m.PinLabels.ToList());
     }
 
     public void Answer(string text)

@@ -9,8 +9,6 @@ public static class Screen
     /// <summary>Writes each line to standard output as well (the example turns this on).</summary>
     public static bool Echo { get; set; }
 
-    public static event Action<string> Shown;
-
     public static IReadOnlyList<string> Lines { get { lock (lines) return lines.ToList(); } }
 
     public static void Show(string kind, string text)
@@ -18,7 +16,6 @@ public static class Screen
         var line = $"[{kind}] {text}";
         lock (lines) lines.Add(line);
         if (Echo) Console.WriteLine(line);
-        Shown?.Invoke(line);
     }
 
     public static void Clear() { lock (lines) lines.Clear(); }

@@ -10,14 +10,6 @@ public class DriverTests
 {
     static bool Online(string rider) => Harness.Server.Drivers.TryGetValue(rider, out var d) && (bool)d["Online"];
 
-    /// <summary>Reports a road event through the app's own driver-service client.</summary>
-    static string Report(string type, double lat, double lon, Stream attachment = null)
-    {
-        var before = Harness.Server.Events.Keys.ToHashSet();
-        Assert.True(new DriverAPI().Report(new ReportingEvent { Type = type, Latitude = lat, Longitude = lon, Description = type + " here" }, attachment).Result);
-        return Harness.Server.Events.Keys.Single(k => !before.Contains(k));
-    }
-
     [Fact]
     public void J8_going_online_uploads_the_location_and_going_offline_sends_offline()
     {
@@ -40,7 +32,7 @@ public class DriverTests
         using var h = new Harness(prefs: p => p.Preferences.Set("DriverMapZoomLevel", 11.0));
         h.Phone.Set("Offline", "on");
         h.Phone.WaitFor(() => Online(Harness.Server.RiderId), what: "online");
-        var eventId = Report("Roadblock", Harness.Lat + 0.002, Harness.Lon);
+        var eventId = Harness.Report("Roadblock", Harness.Lat + 0.002, Harness.Lon);
         h.Phone.Tap("Drivers");
         h.Phone.Tap("Load drivers");
         h.WaitShown("[sheet] This is a premium feature.");
@@ -86,19 +78,12 @@ public class DriverTests
 
 public class EventTests
 {
-    static string Report(string type, double lat, double lon, Stream attachment = null)
-    {
-        var before = Harness.Server.Events.Keys.ToHashSet();
-        Assert.True(new DriverAPI().Report(new ReportingEvent { Type = type, Latitude = lat, Longitude = lon, Description = type + " here" }, attachment).Result);
-        return Harness.Server.Events.Keys.Single(k => !before.Contains(k));
-    }
-
     [Fact]
     public void J17_an_event_pin_opens_the_report_which_is_verified_once_and_its_photo_opens_full_screen()
     {
         using var h = new Harness();
         h.GivePremium();
-        var id = Report("Accident", Harness.Lat + 0.002, Harness.Lon, new MemoryStream(new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }));
+        var id = Harness.Report("Accident", Harness.Lat + 0.002, Harness.Lon, new MemoryStream(new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }));
         h.Phone.Tap("Drivers");
         h.Phone.WaitFor(() => h.Map("mapDrivers").Pins.Any(p => p.Label == "Accident"), what: "event pin");
         h.Phone.TapPin("mapDrivers", "Accident");
@@ -128,8 +113,8 @@ public class EventTests
     public void J18_alerts_notify_up_to_three_new_events_within_a_kilometre_each_once()
     {
         using var h = new Harness();
-        for (int i = 1; i <= 4; i++) Report("Roadblock", Harness.Lat + 0.001 * i, Harness.Lon);
-        Report("Ticket", Harness.Lat + 0.05, Harness.Lon);
+        for (int i = 1; i <= 4; i++) Harness.Report("Roadblock", Harness.Lat + 0.001 * i, Harness.Lon);
+        Harness.Report("Ticket", Harness.Lat + 0.05, Harness.Lon);
         int Notified() => Screen.Lines.Count(l => l.StartsWith("[notification] Roadblock"));
         h.Phone.Tap("Drivers");
         h.Phone.Tap("Check alerts");

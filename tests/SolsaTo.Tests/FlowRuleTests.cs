@@ -40,15 +40,12 @@ public class FlowRuleTests
     [Fact]
     public void A_group_switch_past_the_free_limit_stays_within_the_limit_and_shows_off()
     {
-        using var h = new Harness(prefs: p => p.Preferences.Set("SavedPins", JsonConvert.SerializeObject(new[]
-        {
-            new SavedPin { Name = "My Location" }, new SavedPin { Name = "Harbour", Latitude = 22.33, Longitude = 114.19, Group = "Work" },
-            new SavedPin { Name = "Pier", Latitude = 22.35, Longitude = 114.2, Group = "Work" }
-        })));
+        using var h = new Harness(prefs: p => Harness.SavedPins(p, new SavedPin { Name = "My Location" },
+            new SavedPin { Name = "Harbour", Latitude = 22.33, Longitude = 114.19, Group = "Work" }, new SavedPin { Name = "Pier", Latitude = 22.35, Longitude = 114.2, Group = "Work" }));
         h.Phone.Tap("List");
         h.Phone.SetRowSwitch("Work", true);
         h.WaitShown("You have reached the number of pins that can always refresh.");
-        var stored = JsonConvert.DeserializeObject<SavedPin[]>(h.Phone.Preferences.Get("SavedPins", "[]"));
+        var stored = h.Stored();
         Assert.False(stored.Single(p => p.Name == "Pier").AlwaysRefresh);
         Assert.True(stored.Count(p => p.AlwaysRefresh) <= 2);
         Assert.False(App.Config.Groups.Single().IsChecked);

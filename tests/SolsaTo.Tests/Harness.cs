@@ -103,6 +103,20 @@ public sealed class Harness : IDisposable
         App.Config.SavePriceFilter();
     });
 
+    /// <summary>Pins saved on the phone before the app starts.</summary>
+    public static void SavedPins(Phone p, params SavedPin[] pins) => p.Preferences.Set("SavedPins", Newtonsoft.Json.JsonConvert.SerializeObject(pins));
+
+    /// <summary>The pins the app has stored.</summary>
+    public SavedPin[] Stored() => Newtonsoft.Json.JsonConvert.DeserializeObject<SavedPin[]>(Phone.Preferences.Get("SavedPins", "[]"));
+
+    /// <summary>Reports a road event through the app's own driver-service client; returns its id.</summary>
+    public static string Report(string type, double lat, double lon, Stream attachment = null)
+    {
+        var before = Server.Events.Keys.ToHashSet();
+        Assert.True(new Helpers.DriverAPI().Report(new ReportingEvent { Type = type, Latitude = lat, Longitude = lon, Description = type + " here" }, attachment).Result);
+        return Server.Events.Keys.Single(k => !before.Contains(k));
+    }
+
     public SavedPin AddSavedPin(string name, double lat, double lon, string group = null) => Ui(() =>
     {
         var pin = new SavedPin { Name = name, Latitude = lat, Longitude = lon, Group = group };

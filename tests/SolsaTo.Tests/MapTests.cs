@@ -9,8 +9,6 @@ public class MapTests
     // About 1 km north of the driver: in range, but not masked as "at my position".
     const double PinLat = 22.3090, PinLon = 114.1700;
 
-    static void SavedPins(Phone p, params SavedPin[] pins) => p.Preferences.Set("SavedPins", JsonConvert.SerializeObject(pins));
-
     /// <summary>Online, with the last refresh an hour ago: the interval timer refreshes at its next tick.</summary>
     static void Active() => Harness.Ui(() =>
     {
@@ -50,7 +48,7 @@ public class MapTests
     {
         using var h = new Harness(prefs: p =>
         {
-            SavedPins(p, new SavedPin { Name = "My Location" }, new SavedPin { Name = "Harbour", Latitude = PinLat, Longitude = PinLon });
+            Harness.SavedPins(p, new SavedPin { Name = "My Location" }, new SavedPin { Name = "Harbour", Latitude = PinLat, Longitude = PinLon });
         });
         h.BasePrices();
         Harness.Surge((PinLat, PinLon, 1.5m));
@@ -71,7 +69,7 @@ public class MapTests
     {
         using var h = new Harness(prefs: p =>
         {
-            SavedPins(p, new SavedPin { Name = "My Location" }, new SavedPin { Name = "Harbour", Latitude = PinLat, Longitude = PinLon },
+            Harness.SavedPins(p, new SavedPin { Name = "My Location" }, new SavedPin { Name = "Harbour", Latitude = PinLat, Longitude = PinLon },
                 new SavedPin { Name = "Airport", Latitude = 22.308, Longitude = 113.918 });
         });
         h.BasePrices();
