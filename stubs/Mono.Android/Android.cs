@@ -5,14 +5,6 @@ using DeviceStandIn;
 
 namespace Android
 {
-    public static class Manifest
-    {
-        public static class Permission
-        {
-            public const string PostNotifications = "android.permission.POST_NOTIFICATIONS";
-        }
-    }
-
     namespace Runtime
     {
         public static class ResourceIdManager

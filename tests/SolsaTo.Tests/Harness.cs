@@ -1,8 +1,6 @@
-using System.Net;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.Messaging;
 using DeviceStandIn;
-using Maui.GoogleMaps;
 using Microsoft.Maui.Controls;
 using SolsaTo;
 using SolsaTo.Data;
