@@ -36,7 +36,16 @@ while ((line = Console.ReadLine()) != null)
             case "show": phone.Show(); break;
             case "tap": phone.Tap(rest); break;
             case "swipe": { var p = rest.Split('|', 2); phone.Swipe(p[0].Trim(), p[1].Trim()); break; }
-            case "set": { var p = rest.Split('=', 2); phone.Set(p[0].Trim(), p[1].Trim()); break; }
+            case "set":
+            {
+                var p = rest.Split('=', 2);
+                var row = p[0].Split('|', 2);
+                var value = p[1].Trim();
+                if (row.Length == 1) phone.Set(p[0].Trim(), value);
+                else if (row[1].Trim() == "picker") phone.SetRowPicker(row[0].Trim(), int.Parse(value));
+                else phone.SetRowSwitch(row[0].Trim(), value is "on" or "true" or "1", int.Parse(row[1]) - 1);
+                break;
+            }
             case "longpress": { var p = rest.Split(' '); phone.LongPress(p[0], D(p[1]), D(p[2])); break; }
             case "drag": { var p = rest.Split(' '); phone.Drag(p[0], D(p[1]), D(p[2]), D(p[3])); break; }
             case "pin": { var p = rest.Split(' ', 2); phone.TapPin(p[0], p[1]); break; }
@@ -47,7 +56,7 @@ while ((line = Console.ReadLine()) != null)
             case "resume": phone.Resume(); break;
             case "wait": phone.Settle((int)(D(rest) * 1000)); break;
             case "quit": return;
-            default: Console.WriteLine("commands: show | tap TEXT | swipe ROW | ITEM | set NAME = VALUE | longpress MAP LAT LON | drag MAP LAT LON ZOOM | pin MAP LABEL | answer TEXT | cancel | gps LAT LON | sleep | resume | wait SECONDS | quit"); break;
+            default: Console.WriteLine("commands: show | tap TEXT | swipe ROW | ITEM | set NAME = VALUE | set ROW | N = on/off | set ROW | picker = INDEX | longpress MAP LAT LON | drag MAP LAT LON ZOOM | pin MAP LABEL | answer TEXT | cancel | gps LAT LON | sleep | resume | wait SECONDS | quit"); break;
         }
     }
     catch (Exception ex)

@@ -147,15 +147,3 @@ public sealed class DeviceLauncher : ILauncher
     public Task<bool> OpenAsync(OpenFileRequest request) { Screen.Show("open", request.File?.FullPath); return Task.FromResult(true); }
     public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
 }
-
-/// <summary>A phone with no camera roll or camera picture to give.</summary>
-public sealed class DeviceMediaPicker : IMediaPicker
-{
-    public bool IsCaptureSupported => false;
-    public Task<FileResult> PickPhotoAsync(MediaPickerOptions options = null) => Task.FromResult<FileResult>(null);
-    public Task<FileResult> CapturePhotoAsync(MediaPickerOptions options = null) => Task.FromResult<FileResult>(null);
-    public Task<FileResult> PickVideoAsync(MediaPickerOptions options = null) => Task.FromResult<FileResult>(null);
-    public Task<FileResult> CaptureVideoAsync(MediaPickerOptions options = null) => Task.FromResult<FileResult>(null);
-    public Task<List<FileResult>> PickPhotosAsync(MediaPickerOptions options = null) => Task.FromResult(new List<FileResult>());
-    public Task<List<FileResult>> PickVideosAsync(MediaPickerOptions options = null) => Task.FromResult(new List<FileResult>());
-}

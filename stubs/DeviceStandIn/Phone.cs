@@ -45,7 +45,6 @@ public sealed class Phone
         SetPlatform(typeof(Connectivity), new DeviceConnectivity());
         SetPlatform(typeof(DeviceInfo), new DeviceFacts());
         SetPlatform(typeof(Launcher), new DeviceLauncher());
-        SetPlatform(typeof(MediaPicker), new DeviceMediaPicker());
         DependencyService.RegisterSingleton<IFontNamedSizeService>(new FontSizes());
         Current = this;
     }
