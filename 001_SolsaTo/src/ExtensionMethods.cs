@@ -44,9 +44,9 @@ namespace SolsaTo
 
                     for (var i = 0; i < sorted.Count; i++)
                     {
-                        // IndexOf finds the first equal item, so with duplicates the same index
-                        // can come back for several sorted entries.
-                        var n = collection.IndexOf(sorted[i]);
+                        // Searched from i on, so an equal item already placed before i is not moved
+                        // again; not found gives Count, which the guard below skips.
+                        var n = i + collection.Skip(i).TakeWhile(x => !EqualityComparer<T>.Default.Equals(x, sorted[i])).Count();
 
                         // Guards against an index that no longer fits if the collection changed
                         // while the loop ran.

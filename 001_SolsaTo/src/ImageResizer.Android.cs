@@ -18,8 +18,8 @@ public static class ImageResizer
     /// </summary>
     public static async Task<byte[]> ResizeImage(
         byte[] imageData,
-        float width,
-        float height)
+        int width,
+        int height)
     {
         return ResizeImageAndroid(imageData, width, height);
     }
@@ -53,11 +53,11 @@ public static class ImageResizer
 
     public static byte[] ResizeImageAndroid(
 byte[] imageData,
-float width, float height)
+int width, int height)
     {
         // Load the bitmap
         Bitmap originalImage = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length);
-        // Aspect ratio is not kept. Fractional sizes are truncated.
+        // Aspect ratio is not kept. Whole-number sizes pick this overload, not the percent one.
         Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)width, (int)height, true);
         using (MemoryStream ms = new MemoryStream())
         {

@@ -779,7 +779,11 @@ public partial class MainPage : ContentPage
     void Switch_BindingContextChanged(object sender, EventArgs e)
     {
         if (sender is Switch)
+        {
+            // A reused row gets a new binding context: the handler is added once.
+            (sender as Switch).Toggled -= mapFilterChecked;
             (sender as Switch).Toggled += mapFilterChecked;
+        }
         else
             (sender as Switch).Toggled -= mapFilterChecked;
     }

@@ -177,39 +177,46 @@ public partial class MainPage : ContentPage
     }
     private async void Init()
     {
-        await vm.CheckPermissions();
-        var p = await vm.GetMyPosition();
-
-        this.map.UiSettings.MyLocationButtonEnabled = vm.LocationGranted;
-        this.mapDrivers.UiSettings.MyLocationButtonEnabled = vm.LocationGranted;
-
-        await Task.Delay(500);
-        await this.map.AnimateCamera(CameraUpdateFactory.NewCameraPosition(new CameraPosition(p, App.Config.ZoomLevel)));
-
-        // The platform hint toast is shown on the first five launches only, tracked by
-        // FirstHintCount.
-        if (App.Config.FirstHintCount < 5)
+        try
         {
-            if (DeviceInfo.Platform == DevicePlatform.iOS)
+            await vm.CheckPermissions();
+            var p = await vm.GetMyPosition();
+
+            this.map.UiSettings.MyLocationButtonEnabled = vm.LocationGranted;
+            this.mapDrivers.UiSettings.MyLocationButtonEnabled = vm.LocationGranted;
+
+            await Task.Delay(500);
+            await this.map.AnimateCamera(CameraUpdateFactory.NewCameraPosition(new CameraPosition(p, App.Config.ZoomLevel)));
+
+            // The platform hint toast is shown on the first five launches only, tracked by
+            // FirstHintCount.
+            if (App.Config.FirstHintCount < 5)
             {
-                await MessageBox.Toast(AppResources.MSG_INIT_HINTS_IOS, 10);
+                if (DeviceInfo.Platform == DevicePlatform.iOS)
+                {
+                    await MessageBox.Toast(AppResources.MSG_INIT_HINTS_IOS, 10);
+                }
+                else
+                {
+                    await MessageBox.Toast(AppResources.MSG_INIT_HINTS_ANDROID, 10);
+                }
+                App.Config.FirstHintCount += 1;
             }
-            else
+
+            // The profile is fetched only when the stored user name or id is missing.
+            if (App.Config.UserName.IsNullOrEmpty() || App.Config.UserId.IsNullOrEmpty())
             {
-                await MessageBox.Toast(AppResources.MSG_INIT_HINTS_ANDROID, 10);
+                vm.RefreshProfile();
             }
-            App.Config.FirstHintCount += 1;
-        }
 
-        // The profile is fetched only when the stored user name or id is missing.
-        if (App.Config.UserName.IsNullOrEmpty() || App.Config.UserId.IsNullOrEmpty())
-        {
-            vm.RefreshProfile();
+            if (vm.LocationGranted)
+            {
+                vm.SetupLocationListener();
+            }
         }
-
-        if (vm.LocationGranted)
+        catch (Exception ex)
         {
-            vm.SetupLocationListener();
+            vm.SilentErrorHandling(ex);
         }
     }
     private void InitPins()

@@ -320,6 +320,20 @@ public sealed class Phone
         Settle();
     }
 
+    /// <summary>The list reuses the row's view, as a scrolled list does: its binding context is cleared and set again.</summary>
+    public void Reuse(string rowText)
+    {
+        var all = Everything();
+        UiThread.Current.Invoke(() =>
+        {
+            var row = Row(all, rowText);
+            var item = row.BindingContext;
+            row.BindingContext = null;
+            row.BindingContext = item;
+        });
+        Settle();
+    }
+
     /// <summary>The list row showing exactly the text, else the first one containing it.</summary>
     View Row(List<Element> all, string rowText)
     {

@@ -33,8 +33,10 @@ public class SurgeTests
         h.BasePrices();
         Harness.Ui(() => App.Config.PriceFilter.Add(new PriceDisplayOption { Name = "Comfort", IsChecked = true }));
         h.Phone.Tap("Settings");
+        h.Phone.Reuse("Comfort");
         h.Phone.SetRowSwitch("Comfort", true, 1);
         h.WaitShown("[prompt] Initial | Enter a one-letter initial for this fare type, shown on the map.");
+        Assert.Single(Screen.Lines, l => l.StartsWith("[prompt] Initial | Enter a one-letter initial"));
         h.Phone.Answer("7");
         h.WaitShown("[prompt] Initial | Please enter one English letter (A-Z).");
         h.Phone.Answer("C");
@@ -80,6 +82,16 @@ public class SurgeTests
         h.Phone.Tap("lblBasePriceInfo");
         h.WaitShown("[alert]  | Quote the fare of a short trip");
         h.WaitShown("[open] https://www.driver-blog.example/post/");
+
+        // A phone whose locale writes decimals with a comma quotes the same place.
+        var culture = Harness.Ui(() => System.Globalization.CultureInfo.CurrentCulture);
+        try
+        {
+            Harness.Ui(() => { System.Globalization.CultureInfo.CurrentCulture = new("de-DE"); App.Config.PriceFilter[0].QuotePrice = null; });
+            h.Phone.Tap("Quote");
+            h.Phone.WaitFor(() => App.Config.PriceFilter[0].QuotePrice == 45m, what: "quote at 1.8x in a comma locale");
+        }
+        finally { Harness.Ui(() => System.Globalization.CultureInfo.CurrentCulture = culture); }
     }
 }
 

@@ -126,5 +126,11 @@ public class EventTests
         h.Phone.Settle(1000);
         Assert.Equal(4, Notified());
         Assert.DoesNotContain(Screen.Lines, l => l.StartsWith("[notification] Ticket"));
+
+        // With the driver service out of reach the check ends quietly.
+        Harness.Ui(() => App.Config.DriverApiBaseUrl = "http://127.0.0.1:9");
+        h.Phone.Tap("Check alerts");
+        h.Phone.Settle(1000);
+        Assert.DoesNotContain(Screen.Lines, l => l.StartsWith("[crash]"));
     }
 }

@@ -85,5 +85,11 @@ public class MapTests
         Assert.Contains(App.Config.PriceFilter, f => f.Name == "UberXL" && f.IsChecked && f.IsCheckedNotification);
         var label = Harness.Ui(() => (Microsoft.Maui.Controls.Label)h.Main.FindByName("lblInterval"));
         h.Phone.WaitFor(() => label.Text?.StartsWith("Next update in 2 min") == true, what: "countdown");
+
+        // A failed position fix gives (0,0): my location keeps its last place and still gets fares.
+        var me = App.Config.Pins[0];
+        new Helpers.SurgeUpdater().RefreshSurge(0, 0);
+        Assert.Equal((Harness.Lat, Harness.Lon), (me.Latitude, me.Longitude));
+        Assert.Equal(1, me.HighestSurge);
     }
 }

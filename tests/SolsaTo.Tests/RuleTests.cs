@@ -30,7 +30,9 @@ public class RuleTests
         Assert.Equal(2.0m, Quote("UberX", 40m, 1).surge_multiplier);
         Assert.Equal(1.0m, Quote("UberX", 40m, 2).surge_multiplier);    // zero base price
         Assert.Equal(1.0m, Quote("UberX", 40m, 3).surge_multiplier);    // no base price
-        Assert.Equal(1.0m, Quote("UberX", 40m, 4).surge_multiplier);    // no such index
+        Assert.Equal(1.0m, Quote("UberX", 40m, 4).surge_multiplier);    // no fifth base price
+        App.Config.PriceFilter[0].BasePrice5 = 16;
+        Assert.Equal(2.5m, Quote("UberX", 40m, 4).surge_multiplier);    // the fifth base price
         Assert.Equal(1.0m, Quote("UberX", 20m).surge_multiplier);       // under the base price
         Assert.Equal(1.0m, Quote("UberX", null).surge_multiplier);
         Assert.Equal(1.0m, Quote("Black", 80m).surge_multiplier);       // type without base prices
@@ -102,6 +104,10 @@ public class RuleTests
         };
         pins.Sort();
         Assert.Equal(new[] { "My Location", "Low", "High", "Always" }, pins.Select(p => p.Name));
+        Assert.Equal(0, pins[0].CompareTo(pins[0]));
+        var scattered = new System.Collections.ObjectModel.ObservableCollection<string> { "b", "a", "c", "a" };
+        scattered.Sort();
+        Assert.Equal(new[] { "a", "a", "b", "c" }, scattered);
         Assert.True(new SavedPin { Name = "我的位置" }.IsMyLocation());
     }
 
@@ -125,6 +131,12 @@ public class RuleTests
         Assert.Equal("B:Black:1.8; My Location:UberX:1.3", one.Text);
         Assert.Equal(1.5, updater.HighestSurgeX);
         Assert.Equal(1.8, updater.HighestSurgeB);
+
+        App.Config.NotificationThreshold = App.Config.NotificationThresholdB = 1;
+        var other = Pin("A", 1, 1);
+        other.HighestSurge = 1.4;
+        other.HighestSurgeType = "UberXL";
+        Assert.Equal("Highest: UberXL 1.4X at A", updater.GetNotifcationText(new() { Pin("My Location", 1, 1), other }).Title);
     }
 
     [Fact]
@@ -152,5 +164,6 @@ public class RuleTests
         Assert.Equal(6.91, Utils.Distance(22.3, 114.17, 22.4, 114.17, 'M'), 2);
         Assert.Equal(6.0, Utils.Distance(22.3, 114.17, 22.4, 114.17, 'N'), 2);
         Assert.Equal(Utils.Distance(0, 0, 0, 1, 'K'), Utils.Distance(0, 1, 0, 0, 'K'), 9);
+        Assert.Equal(0, Utils.Distance(22.78, 114.17, 22.78, 114.17, 'K'));
     }
 }

@@ -43,12 +43,12 @@ namespace SolsaTo.Converters
         {
             if (parameter != null && parameter.ToString().ToLower().Equals("true"))
             {
-                // Empty input becomes 0 only with the "true" parameter; otherwise decimal.Parse
-                // throws on it.
+                // Empty input becomes 0 only with the "true" parameter.
                 if (string.IsNullOrEmpty(value.ToString())) return 0;
             }
-            // Parses in the current thread culture, not the culture argument.
-            return decimal.Parse(value.ToString());
+            // Parses in the current thread culture, not the culture argument. Input that is no
+            // number leaves the source as it was.
+            return decimal.TryParse(value.ToString(), out var number) ? number : Binding.DoNothing;
         }
     }
 }

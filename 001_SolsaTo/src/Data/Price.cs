@@ -41,7 +41,6 @@ namespace SolsaTo.Data
 
 
                     decimal r = 1.0m;
-                    // Index 4 has no case, so r stays 1.0 and the result is 1.
                     switch (this.price_idx)
                     {
                         case 0:
@@ -76,7 +75,7 @@ namespace SolsaTo.Data
 
                             r = this.low_estimate.Value / saved.BasePrice4.Value;
                             break;
-                        case 5:
+                        case 4:
                             if (saved == null || (!saved.BasePrice5.HasValue) || (saved.BasePrice5.Value == 0))
                             {
                                 return 1.0m;

@@ -102,7 +102,7 @@ namespace SolsaTo.Data
 
         /// <summary>
         /// Base price for price index 0; BasePrice2 to BasePrice4 serve indexes 1 to 3 and
-        /// BasePrice5 serves index 5. Null or zero gives a surge of 1.
+        /// BasePrice5 serves index 4. Null or zero gives a surge of 1.
         /// </summary>
         public decimal? BasePrice
         {

@@ -75,7 +75,7 @@ namespace SolsaTo.Data
         }
 
         /// <summary>
-        /// Clamped to 0..3 on read, so only the four list entries below can be chosen; index 5 in
+        /// Clamped to 0..3 on read, so only the four list entries below can be chosen; index 4 in
         /// Price is unreachable from here.
         /// </summary>
         public int PriceIndex
@@ -239,11 +239,10 @@ namespace SolsaTo.Data
                 return 0;
             }
 
-            // When both are "My Location" this returns 1 either way, so the order between them is
-            // not consistent.
+            // "My Location" sorts first; two of them compare equal.
             if (pin.IsMyLocation())
             {
-                return 1;
+                return this.IsMyLocation() ? 0 : 1;
             }
 
             if (this.IsMyLocation())

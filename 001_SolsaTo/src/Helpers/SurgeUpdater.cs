@@ -98,7 +98,8 @@ public class SurgeUpdater
                         var api = new UberApi();
                         foreach (var p in pins) {
                             bool myLastLocTooFar = false;
-                            if (p.IsMyLocation()) {
+                            // (0,0) is no position, so the pin keeps its last known place.
+                            if (p.IsMyLocation() && (lat != 0 || lon != 0)) {
                                 // A move of more than 0.7 km makes the previous prices belong to
                                 // another place, so trends for this pin are reset below.
                                 if (Utils.Distance(p.Latitude, p.Longitude, lat, lon, 'K') > 0.7) {
@@ -332,7 +333,7 @@ public class SurgeUpdater
         // When both product thresholds are met, the title names both products' peaks if both
         // surge; otherwise it names the overall peak.
         if (HighestSurgeX >= App.Config.NotificationThreshold && HighestSurgeB >= App.Config.NotificationThresholdB) {
-            if (HighestSurgeX == 1 && HighestSurgeB == 1) {
+            if (HighestSurgeX == 1 && HighestSurgeB == 1 && h.HighestSurge <= 1) {
                 ret.Title = AppResources.SURGE_NO_SURGE_NOW;
             }
             else if (HighestSurgeX > 1 && HighestSurgeB > 1) {
@@ -390,53 +391,58 @@ public class SurgeUpdater
         }
     }
     /// <summary>
-    /// async void: exceptions here are not observed by callers. Only events from the last 30
-    /// minutes within 1 km are considered, and at most three new pushes are sent per call.
+    /// async void: callers do not observe it, so errors are tracked here. Only events from the last
+    /// 30 minutes within 1 km are considered, and at most three new pushes are sent per call.
     /// </summary>
     public async void CheckAlertAndPush(double lat, double lng)
     {
-        var api = new DriverAPI();
-        var timestamp = DateTime.Now.AddMinutes(-30).ToUTC();
-        var result = await api.GetEventsNearby(lat, lng, timestamp);
-        var items = result.Where(x => Utils.Distance(lat, lng, x.Latitude, x.Longitude, 'K') < 1);
-        int cnt = 0;
-        foreach (var e in items) {
-            var hashId = HashString(e.Id);
-            if (FileCache.Barrel.KnownAlert(hashId))
-                continue;
-            var distInMeter = (int)(Utils.Distance(lat, lng, e.Latitude, e.Longitude, 'K') * 1000);
-            string title = string.Empty;
-            // Types other than these four get an empty title but are still pushed and logged.
-            switch (e.Type) {
-                case "Roadblock":
-                    title = string.Format(AppResources.PUSH_ALERT_TITLE, AppResources.DRIVERS_ALERT_TYPE_RB, distInMeter);
-                    break;
+        try {
+            var api = new DriverAPI();
+            var timestamp = DateTime.Now.AddMinutes(-30).ToUTC();
+            var result = await api.GetEventsNearby(lat, lng, timestamp);
+            var items = result.Where(x => Utils.Distance(lat, lng, x.Latitude, x.Longitude, 'K') < 1);
+            int cnt = 0;
+            foreach (var e in items) {
+                var hashId = HashString(e.Id);
+                if (FileCache.Barrel.KnownAlert(hashId))
+                    continue;
+                var distInMeter = (int)(Utils.Distance(lat, lng, e.Latitude, e.Longitude, 'K') * 1000);
+                string title = string.Empty;
+                // Types other than these four get an empty title but are still pushed and logged.
+                switch (e.Type) {
+                    case "Roadblock":
+                        title = string.Format(AppResources.PUSH_ALERT_TITLE, AppResources.DRIVERS_ALERT_TYPE_RB, distInMeter);
+                        break;
 
-                case "Construction":
-                    title = string.Format(AppResources.PUSH_ALERT_TITLE, AppResources.DRIVERS_ALERT_TYPE_RW, distInMeter);
-                    break;
+                    case "Construction":
+                        title = string.Format(AppResources.PUSH_ALERT_TITLE, AppResources.DRIVERS_ALERT_TYPE_RW, distInMeter);
+                        break;
 
-                case "Ticket":
-                    title = string.Format(AppResources.PUSH_ALERT_TITLE, AppResources.DRIVERS_ALERT_TYPE_TICKET, distInMeter);
-                    break;
+                    case "Ticket":
+                        title = string.Format(AppResources.PUSH_ALERT_TITLE, AppResources.DRIVERS_ALERT_TYPE_TICKET, distInMeter);
+                        break;
 
-                case "Accident":
-                    title = string.Format(AppResources.PUSH_ALERT_TITLE, AppResources.DRIVERS_ALERT_TYPE_ACCT, distInMeter);
+                    case "Accident":
+                        title = string.Format(AppResources.PUSH_ALERT_TITLE, AppResources.DRIVERS_ALERT_TYPE_ACCT, distInMeter);
+                        break;
+                }
+                string loc = await Utils.ReverseGeocodeLocationAsync(e.Latitude, e.Longitude);
+                loc = loc?.Trim().Replace("\n", ", ");
+
+                var msg = string.Format(AppResources.PUSH_ALERT_MSG,
+                        e.Time.FromUTC().ToLocalTime().ToString("HH:mm"), loc);
+
+                Utils.SendPush(title, msg);
+                // Logged after sending so an alert is pushed only once across calls.
+                FileCache.Barrel.KeepAlertLog(hashId);
+
+                if (++cnt >= 3) {
                     break;
+                }
             }
-            string loc = await Utils.ReverseGeocodeLocationAsync(e.Latitude, e.Longitude);
-            loc = loc.Trim().Replace("\n", ", ");
-
-            var msg = string.Format(AppResources.PUSH_ALERT_MSG,
-                    e.Time.FromUTC().ToLocalTime().ToString("HH:mm"), loc);
-
-            Utils.SendPush(title, msg);
-            // Logged after sending so an alert is pushed only once across calls.
-            FileCache.Barrel.KeepAlertLog(hashId);
-
-            if (++cnt >= 3) {
-                break;
-            }
+        }
+        catch (Exception ex) {
+            ex.TrackError();
         }
     }
 

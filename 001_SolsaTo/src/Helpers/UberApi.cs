@@ -135,7 +135,8 @@ public class UberApi : BaseApi
 
             var response = await httpClient.SendAsync(req);
             responseString = await response.Content.ReadAsStringAsync();
-            var ret = Newtonsoft.Json.JsonConvert.DeserializeObject<UberToken>(responseString);
+            // A successful revoke may answer with an empty body.
+            var ret = Newtonsoft.Json.JsonConvert.DeserializeObject<UberToken>(responseString) ?? new UberToken();
             ret.http_status = response.StatusCode;
             ret.http_success = response.IsSuccessStatusCode;
             CaptchHttp(req, response, ts_started, 0, 0, responseString);
@@ -195,11 +196,11 @@ public class UberApi : BaseApi
         var responseString = String.Empty;
         int retries = 0;
         long ts_started = DateTimeOffset.Now.ToUnixTimeMilliseconds();
-        // The coordinates are formatted with the current culture, so a locale using a comma as
-        // decimal separator changes the query string.
+        // The coordinates are written in en-US, so a locale using a comma as decimal separator
+        // does not change the query string.
         var url = string.Format("{4}/v1.2/estimates/price?start_latitude={0}&start_longitude={1}&end_latitude={2}&end_longitude={3}",
-        lat, lon,
-            lat + 0.001, lon + 0.001, App.Config.UberApiBaseUrl);
+        lat.ToEnSTring(), lon.ToEnSTring(),
+            (lat + 0.001).ToEnSTring(), (lon + 0.001).ToEnSTring(), App.Config.UberApiBaseUrl);
 
         try {
             retries++;

@@ -35,9 +35,9 @@ namespace SolsaTo.Helpers
         {
             double theta = lon1 - lon2;
             double dist = Math.Sin(deg2rad(lat1)) * Math.Sin(deg2rad(lat2)) + Math.Cos(deg2rad(lat1)) * Math.Cos(deg2rad(lat2)) * Math.Cos(deg2rad(theta));
-            // Rounding can push the cosine just past 1 for identical points, and Acos then returns
-            // NaN rather than zero.
-            dist = Math.Acos(dist);
+            // Rounding can push the cosine just past 1 for identical points; capped at 1, Acos gives
+            // zero there rather than NaN.
+            dist = Math.Acos(Math.Min(dist, 1));
             dist = rad2deg(dist);
             // One degree of arc is 60 nautical miles; times 1.1515 gives statute miles, so one
             // degree is about 69.09 miles.

@@ -627,11 +627,11 @@ namespace SolsaTo.ViewModels
                 }
                 DriverPOI pois = await new DriverAPI().GetDriverPOIAsync(location.Latitude, location.Longitude);
                 // The backing fields are replaced wholesale, so bound lists get new collections
-                // and not per-item changes. Only Drivers raises a change event, so a binding on
-                // Events does not see the new list.
+                // and not per-item changes.
                 drivers = pois.Drivers;
                 events = pois.Events;
                 OnPropertyChanged(nameof(Drivers));
+                OnPropertyChanged(nameof(Events));
                 // Update total
                 TotalOnlineDrivers = drivers.Count;
                 LastOnlineRefreshTime = DateTime.Now; // Just for diagnostic
