@@ -24,17 +24,18 @@ namespace SolsaTo.Droid
 
         public override void OnCreate()
         {
-            isStarted = true;
+            isStarted = false;
             base.OnCreate();
         }
         public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
         {
             try
             {
-                // OnCreate sets isStarted, and every start request adds another 10-second timer.
-                // All of those timers stop together once OnDestroy clears the flag.
-                if (isStarted)
+                // Only the first start request adds the 10-second timer; a later one while it runs
+                // adds none. The timer stops once OnDestroy clears the flag.
+                if (!isStarted)
                 {
+                    isStarted = true;
                     Device.StartTimer(new TimeSpan(0, 0, 0, 10), () => {
 
                         if (App.InBackground && App.Config.IsActive)
