@@ -297,7 +297,7 @@ namespace SolsaTo
                     }
                     else
                     {
-                        if (savedPins.Count >= max_pins_allowed)
+                        if (savedPins.Count > max_pins_allowed)
                         {
                             MessageBox.Toast(AppResources.MSG_EXCEED_MAX_PINS, 3);
                             return false; // cancel the operation

@@ -37,12 +37,12 @@ public static class ImageResizer
     float percent, int quality = 100)
     {
         // Load the bitmap
-        Bitmap originalImage = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length);
+        using Bitmap originalImage = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length);
         // Percent is a scale factor, e.g. 0.5 on 1000x800 gives 500x400. Casts truncate.
         int width = (int)(originalImage.Width* percent);
         int height = (int)(originalImage.Height * percent);
 
-        Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, width, height, true);
+        using Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, width, height, true);
         using (MemoryStream ms = new MemoryStream())
         {
             // Output is always JPEG, so PNG transparency is lost. Quality runs 0 to 100.
@@ -56,9 +56,9 @@ byte[] imageData,
 int width, int height)
     {
         // Load the bitmap
-        Bitmap originalImage = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length);
+        using Bitmap originalImage = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length);
         // Aspect ratio is not kept. Whole-number sizes pick this overload, not the percent one.
-        Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)width, (int)height, true);
+        using Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)width, (int)height, true);
         using (MemoryStream ms = new MemoryStream())
         {
             resizedImage.Compress(Bitmap.CompressFormat.Jpeg, 100, ms);

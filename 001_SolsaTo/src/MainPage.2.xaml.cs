@@ -187,7 +187,11 @@ public partial class MainPage : ContentPage
 
 
             if (sender is Switch)
-                 (sender as Switch).Toggled += list_alwaysrefreshFilterChecked;
+            {
+                // A reused row gets a new binding context: the handler is added once.
+                (sender as Switch).Toggled -= list_alwaysrefreshFilterChecked;
+                (sender as Switch).Toggled += list_alwaysrefreshFilterChecked;
+            }
             else
                  (sender as Switch).Toggled -= list_alwaysrefreshFilterChecked;
         }
@@ -764,7 +768,11 @@ public partial class MainPage : ContentPage
     void Togg_list_check_BindingContextChanged(object sender, EventArgs e)
     {
         if (sender is Switch)
+        {
+            // A reused row gets a new binding context: the handler is added once.
+            (sender as Switch).Toggled -= listFilterChecked;
             (sender as Switch).Toggled += listFilterChecked;
+        }
         else
             (sender as Switch).Toggled -= listFilterChecked;
     }
@@ -826,7 +834,11 @@ public partial class MainPage : ContentPage
     {
 
         if (sender is Switch)
+        {
+            // A reused row gets a new binding context: the handler is added once.
+            (sender as Switch).Toggled -= notificationFilterChecked;
             (sender as Switch).Toggled += notificationFilterChecked;
+        }
         else
             (sender as Switch).Toggled -= notificationFilterChecked;
     }

@@ -330,6 +330,7 @@ public partial class MainPage : ContentPage
         }
         catch (Exception ex)
         {
+            vm.ErrorHandling(ex, "");
         }
     }
 

@@ -35,8 +35,8 @@ namespace SolsaTo
 
         public static async Task<string> Prompt(string text, string message, InputType inputType, string placeholder = "")
         {
-            // The text argument is not passed on. Null is sent where the title would go.
-            var iPrompt = await UserDialogs.Instance.PromptAsync(message, null, Resx.AppResources.TEXT_OK, Resx.AppResources.TEXT_CANCEL, placeholder, inputType);
+            // The text argument is the title.
+            var iPrompt = await UserDialogs.Instance.PromptAsync(message, text, Resx.AppResources.TEXT_OK, Resx.AppResources.TEXT_CANCEL, placeholder, inputType);
             // The 500 ms delay lets the dialog finish closing before the caller continues.
             await Task.Delay(500);
             if (iPrompt.Ok)

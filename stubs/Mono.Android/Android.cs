@@ -215,10 +215,11 @@ namespace Android
     {
         using SkiaSharp;
 
-        public class Bitmap
+        public class Bitmap : Java.Lang.Object
         {
             internal SKBitmap Skia { get; }
             internal Bitmap(SKBitmap skia) { Skia = skia; }
+            public override void Dispose() => Skia.Dispose();
             public int Width => Skia.Width;
             public int Height => Skia.Height;
 
@@ -249,7 +250,10 @@ namespace Android
 
 namespace Java.Lang
 {
-    public class Object { }
+    public class Object : IDisposable
+    {
+        public virtual void Dispose() { }
+    }
 }
 
 namespace Java.Util

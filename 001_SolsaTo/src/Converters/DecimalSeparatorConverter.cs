@@ -23,11 +23,11 @@ namespace SolsaTo.Converters
                         return "";
                     }
 
-                    // The result is discarded; the return below formats the same way.
+                    // The result is discarded; the return below formats it.
                     radius.ToString("#,###.##");
                 }
-                // "#,###.##" prints 0 as an empty string and 0.5 as ".5", with no leading zero.
-                return radius.ToString("#,###.##");
+                // "#,##0.##" prints 0 as "0" and 0.5 as "0.5".
+                return radius.ToString("#,##0.##");
             }
             else if (value is int)
             {

@@ -15,7 +15,7 @@ namespace SolsaTo.Helpers
                     return false;
                 }
                 var url = "https://www.drivehub.example/d.txt?a=" + Guid.NewGuid().ToString();
-                var client = new HttpClient() { DefaultRequestHeaders = { ExpectContinue = false } };
+                using var client = new HttpClient() { DefaultRequestHeaders = { ExpectContinue = false } };
                 var isGhost = await client.GetStringAsync(url);
                 if (isGhost.SafeEquals("N", true))
                 {

@@ -59,9 +59,9 @@ public partial class ReportPage : Popup
             
             this.Size = new Size(380, vm.ViewerHeight);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            
+            ex.TrackError();
         }
         finally
         {
