@@ -58,7 +58,7 @@ int width, int height)
         // Load the bitmap
         using Bitmap originalImage = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length);
         // Aspect ratio is not kept. Whole-number sizes pick this overload, not the percent one.
-        using Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)width, (int)height, true);
+        using Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, width, height, true);
         using (MemoryStream ms = new MemoryStream())
         {
             resizedImage.Compress(Bitmap.CompressFormat.Jpeg, 100, ms);
