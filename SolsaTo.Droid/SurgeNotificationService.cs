@@ -59,7 +59,7 @@ namespace SolsaTo.Droid
 
                                             if (savedPins != null && savedPins.Count>0)
                                             {
-                                                var t = updater.GetNotifcationText(savedPins);
+                                                var t = updater.GetNotificationText(savedPins);
 
                                                 // A notification fires when either multiplier
                                                 // reaches its own threshold; both do not need to.

@@ -30,7 +30,7 @@ namespace SolsaTo
         readonly Color noSurgeColor =   Color.FromArgb("#66666600");
         readonly Color surgeColor =Color.FromArgb("#66FF0000");
         readonly Color highSurgeColor = Color.FromArgb("#E6FF0000");
-        int largeFrontSize = 17;
+        int largeFontSize = 17;
 
         public BindingPinView()
         {
@@ -94,7 +94,7 @@ namespace SolsaTo
             if (count == 0)
             {
                 _display = $"1.0";
-                frame.FontSize = largeFrontSize + 3;
+                frame.FontSize = largeFontSize + 3;
                 frame.BackgroundColor = noSurgeColor;
             }
             else
@@ -102,7 +102,7 @@ namespace SolsaTo
                 // Two lines keep the smaller XAML font size to fit the 56-pixel circle.
                 if (count == 1)
                 {
-                    frame.FontSize = largeFrontSize;
+                    frame.FontSize = largeFontSize;
                 }
 
                 _display = sb.ToString();
@@ -144,7 +144,7 @@ namespace SolsaTo
                 }
 
                 frame.BorderColor = Colors.LightGray;
-                frame.FontSize = largeFrontSize + 2;
+                frame.FontSize = largeFontSize + 2;
                 frame.Opacity = 1;
             }
             catch (Exception)
@@ -175,7 +175,7 @@ namespace SolsaTo
 
 
             frame.BorderColor = Colors.LightGray;
-            frame.FontSize = largeFrontSize + 2;
+            frame.FontSize = largeFontSize + 2;
             frame.Opacity = 0.7;
         }
     }

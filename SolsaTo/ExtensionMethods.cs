@@ -300,7 +300,7 @@ namespace SolsaTo
 
         public static void TrackError(this Exception e) => Helpers.Utils.TrackError(e);
 
-        public static string ToEnSTring(this double value)
+        public static string ToEnString(this double value)
         {
             // en-US forces a '.' decimal separator whatever the device culture.
             return value.ToString(System.Globalization.CultureInfo.GetCultureInfo("en-US"));

@@ -85,7 +85,7 @@ namespace SolsaTo.Droid
                                     
                                     if (pins != null && pins.Count > 0)
                                     {
-                                        var noti = update.GetNotifcationText(pins);
+                                        var noti = update.GetNotificationText(pins);
                                         if (update.HighestSurgeX >= App.Config.NotificationThreshold
                                            || update.HighestSurgeB >= App.Config.NotificationThresholdB
                                            )

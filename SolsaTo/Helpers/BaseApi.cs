@@ -4,7 +4,7 @@ namespace SolsaTo.Helpers
 {
     public abstract class BaseApi
     {
-        protected void CaptchHttp(HttpRequestMessage req, HttpResponseMessage response,
+        protected void CaptureHttp(HttpRequestMessage req, HttpResponseMessage response,
             long ts_started, long sent = 0, long receive = 0, string body = "")
         {
         }

@@ -68,7 +68,7 @@ namespace SolsaTo.Helpers
 
                 body = await response.Content.ReadAsStringAsync();
 
-                CaptchHttp(req, response, logTime, 0, 0, body);
+                CaptureHttp(req, response, logTime, 0, 0, body);
                 response.EnsureSuccessStatusCode();
             }
             catch (HttpRequestException e)
@@ -109,7 +109,7 @@ namespace SolsaTo.Helpers
         //获取用户附近的点
         public async Task<System.Collections.ObjectModel.ObservableCollection<OnlineDriver>> GetDriversNearby(double lat, double lon)
         {
-            var url = $"{baseUrl}/driver/nearby?lat={lat.ToEnSTring()}&lon={lon.ToEnSTring()}";
+            var url = $"{baseUrl}/driver/nearby?lat={lat.ToEnString()}&lon={lon.ToEnString()}";
             var logTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
 
             var client = GetHttpClient();
@@ -122,7 +122,7 @@ namespace SolsaTo.Helpers
             var body = await response.Content.ReadAsStringAsync();
 
             var ret = JsonConvert.DeserializeObject<System.Collections.ObjectModel.ObservableCollection<OnlineDriver>>(body);
-            CaptchHttp(req, response, logTime, 0, 0, body);
+            CaptureHttp(req, response, logTime, 0, 0, body);
             return ret;
         }
 
@@ -141,7 +141,7 @@ namespace SolsaTo.Helpers
 
                 var body = await response.Content.ReadAsStringAsync();
 
-                CaptchHttp(req, response, logTime, 0, 0, body);
+                CaptureHttp(req, response, logTime, 0, 0, body);
                 response.EnsureSuccessStatusCode();
             }
             catch (HttpRequestException e)
@@ -159,7 +159,7 @@ namespace SolsaTo.Helpers
         public async Task<DriverPOI> GetDriverPOIAsync(double lat, double lon)
         {
             var ts = DateTimeOffset.Now.ToUnixTimeMilliseconds();
-            var url = $"{baseUrl}/driver/poi?lat={lat.ToEnSTring()}&lon={lon.ToEnSTring()}";
+            var url = $"{baseUrl}/driver/poi?lat={lat.ToEnString()}&lon={lon.ToEnString()}";
 
             var client = GetHttpClient();
             var req = new HttpRequestMessage(HttpMethod.Get, url);
@@ -169,14 +169,14 @@ namespace SolsaTo.Helpers
             response.EnsureSuccessStatusCode();
 
             var body = await response.Content.ReadAsStringAsync();
-            CaptchHttp(req, response, ts, 0, 0, body);
+            CaptureHttp(req, response, ts, 0, 0, body);
             return JsonConvert.DeserializeObject<DriverPOI>(body);
         }
 
         //获取附近的阻拦，損坏，障碍, cutoff 为可选的
         public async Task<System.Collections.ObjectModel.ObservableCollection<ReportingEvent>> GetEventsNearby(double lat, double lon, long? cutoff = null)
         {
-            var url = $"{baseUrl}/driver/reports?lat={lat.ToEnSTring()}&lon={lon.ToEnSTring()}";
+            var url = $"{baseUrl}/driver/reports?lat={lat.ToEnString()}&lon={lon.ToEnString()}";
             if (cutoff != null)
             {
                 url += $"&cutoff={cutoff}";
@@ -194,7 +194,7 @@ namespace SolsaTo.Helpers
             var body = await response.Content.ReadAsStringAsync();
 
             var ret = JsonConvert.DeserializeObject<System.Collections.ObjectModel.ObservableCollection<ReportingEvent>>(body);
-            CaptchHttp(req, response, logTime, 0, 0, body);
+            CaptureHttp(req, response, logTime, 0, 0, body);
             return ret;
         }
 
@@ -213,7 +213,7 @@ namespace SolsaTo.Helpers
             var body = await response.Content.ReadAsStringAsync();
 
             var ret = JsonConvert.DeserializeObject<ReportingEvent>(body);
-            CaptchHttp(req, response, logTime, 0, 0, body);
+            CaptureHttp(req, response, logTime, 0, 0, body);
             return ret;
         }
 
@@ -236,7 +236,7 @@ namespace SolsaTo.Helpers
                 var response = await client.SendAsync(req);
 
                 body = await response.Content.ReadAsStringAsync();
-                CaptchHttp(req, response, ts_started, 0, 0, body);
+                CaptureHttp(req, response, ts_started, 0, 0, body);
                 response.EnsureSuccessStatusCode();
 
                 //图片上传
@@ -263,7 +263,7 @@ namespace SolsaTo.Helpers
                     response = await client.SendAsync(req);
 
                     var ret = await response.Content.ReadAsStringAsync();
-                    CaptchHttp(req, response, ts_started, 0, 0, ret);
+                    CaptureHttp(req, response, ts_started, 0, 0, ret);
                     response.EnsureSuccessStatusCode();
                 }
 
@@ -305,7 +305,7 @@ namespace SolsaTo.Helpers
                 var reader = await response.Content.ReadAsStreamAsync();
                 FileCache.Barrel.Insert(cacheKey, reader);
 
-                CaptchHttp(req, response, ts_started, 0, reader.Length);
+                CaptureHttp(req, response, ts_started, 0, reader.Length);
 
                 return reader;
             }
@@ -336,7 +336,7 @@ namespace SolsaTo.Helpers
                 var response = await client.SendAsync(req);
 
                 var body = await response.Content.ReadAsStringAsync();
-                CaptchHttp(req, response, ts, 0, 0, body);
+                CaptureHttp(req, response, ts, 0, 0, body);
                 response.EnsureSuccessStatusCode();
             }
             catch (HttpRequestException e)
@@ -365,7 +365,7 @@ namespace SolsaTo.Helpers
                 var response = await client.SendAsync(req);
 
                 var body = await response.Content.ReadAsStringAsync();
-                CaptchHttp(req, response, ts, 0, 0, body);
+                CaptureHttp(req, response, ts, 0, 0, body);
                 response.EnsureSuccessStatusCode();
             }
             catch (HttpRequestException e)
@@ -394,7 +394,7 @@ namespace SolsaTo.Helpers
             var response = await client.SendAsync(req);
 
             body = await response.Content.ReadAsStringAsync();
-            CaptchHttp(req, response, ts, 0, 0, body);
+            CaptureHttp(req, response, ts, 0, 0, body);
             response.EnsureSuccessStatusCode();
         }
 
@@ -414,7 +414,7 @@ namespace SolsaTo.Helpers
 
             var body = await response.Content.ReadAsStringAsync();
 
-            CaptchHttp(req, response, ts, 0, 0, body);
+            CaptureHttp(req, response, ts, 0, 0, body);
             return JsonConvert.DeserializeObject<DriverConfig>(body);
         }
 
@@ -427,7 +427,7 @@ namespace SolsaTo.Helpers
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", GetJwtToken());
             var response = await client.SendAsync(req);
 
-            CaptchHttp(req, response, ts, 0, 0, "");
+            CaptureHttp(req, response, ts, 0, 0, "");
             response.EnsureSuccessStatusCode();
         }
 
@@ -444,7 +444,7 @@ namespace SolsaTo.Helpers
             req.Content = new StringContent(body, Encoding.UTF8, "application/json");
             var response = await client.SendAsync(req);
 
-            CaptchHttp(req, response, ts, 0, 0, "");
+            CaptureHttp(req, response, ts, 0, 0, "");
             response.EnsureSuccessStatusCode();
         }
 
@@ -463,7 +463,7 @@ namespace SolsaTo.Helpers
             var response = await client.SendAsync(req);
 
             body = await response.Content.ReadAsStringAsync();
-            CaptchHttp(req, response, ts, 0, 0, "");
+            CaptureHttp(req, response, ts, 0, 0, "");
             response.EnsureSuccessStatusCode();
 
             return JsonConvert.DeserializeObject<PremiumResult>(body);

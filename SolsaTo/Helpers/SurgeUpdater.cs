@@ -294,7 +294,7 @@ public class SurgeUpdater
     /// Also sets the HighestSurgeX and HighestSurgeB properties, which keep their previous values
     /// when no pins are given.
     /// </summary>
-    public NotificationContent GetNotifcationText(List<SavedPin> pins)
+    public NotificationContent GetNotificationText(List<SavedPin> pins)
     {
         var ret = new NotificationContent();
         ret.Title = string.Empty;

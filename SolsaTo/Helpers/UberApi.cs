@@ -61,7 +61,7 @@ public class UberApi : BaseApi
             var ret = Newtonsoft.Json.JsonConvert.DeserializeObject<UberToken>(responseString);
             ret.http_status = response.StatusCode;
             ret.http_success = response.IsSuccessStatusCode;
-            CaptchHttp(req, response, ts_started, 0, 0, responseString);
+            CaptureHttp(req, response, ts_started, 0, 0, responseString);
             return ret;
         }
         catch (OperationCanceledException) {
@@ -101,7 +101,7 @@ public class UberApi : BaseApi
             var ret = Newtonsoft.Json.JsonConvert.DeserializeObject<UberToken>(responseString);
             ret.http_status = response.StatusCode;
             ret.http_success = response.IsSuccessStatusCode;
-            CaptchHttp(req, response, ts_started, 0, 0, responseString);
+            CaptureHttp(req, response, ts_started, 0, 0, responseString);
             return ret;
         }
         catch (OperationCanceledException) {
@@ -139,7 +139,7 @@ public class UberApi : BaseApi
             var ret = Newtonsoft.Json.JsonConvert.DeserializeObject<UberToken>(responseString) ?? new UberToken();
             ret.http_status = response.StatusCode;
             ret.http_success = response.IsSuccessStatusCode;
-            CaptchHttp(req, response, ts_started, 0, 0, responseString);
+            CaptureHttp(req, response, ts_started, 0, 0, responseString);
         }
         catch (OperationCanceledException) {
 
@@ -169,7 +169,7 @@ public class UberApi : BaseApi
             var ret = Newtonsoft.Json.JsonConvert.DeserializeObject<UberProfile>(responseString);
             ret.http_status = response.StatusCode;
             ret.http_success = response.IsSuccessStatusCode;
-            CaptchHttp(req, response, ts_started, 0, 0, responseString);
+            CaptureHttp(req, response, ts_started, 0, 0, responseString);
             return ret;
 
         }
@@ -199,8 +199,8 @@ public class UberApi : BaseApi
         // The coordinates are written in en-US, so a locale using a comma as decimal separator
         // does not change the query string.
         var url = string.Format("{4}/v1.2/estimates/price?start_latitude={0}&start_longitude={1}&end_latitude={2}&end_longitude={3}",
-        lat.ToEnSTring(), lon.ToEnSTring(),
-            (lat + 0.001).ToEnSTring(), (lon + 0.001).ToEnSTring(), App.Config.UberApiBaseUrl);
+        lat.ToEnString(), lon.ToEnString(),
+            (lat + 0.001).ToEnString(), (lon + 0.001).ToEnString(), App.Config.UberApiBaseUrl);
 
         try {
             retries++;
@@ -230,7 +230,7 @@ public class UberApi : BaseApi
             ret.ApplyPriceIndex(priceIdx);
             ret.http_status = response.StatusCode;
             ret.http_success = response.IsSuccessStatusCode;
-            CaptchHttp(req, response, ts_started, 0, 0, responseString);
+            CaptureHttp(req, response, ts_started, 0, 0, responseString);
             return ret;
         }
         catch (TaskCanceledException) {

@@ -660,7 +660,7 @@ namespace SolsaTo.ViewModels
         {
             get { return App.Config.IsPremium; }
         }
-        public async System.Threading.Tasks.Task PurhcaseDialog()
+        public async System.Threading.Tasks.Task PurchaseDialog()
         {
             try
             {
@@ -697,8 +697,8 @@ namespace SolsaTo.ViewModels
                 }
 
                 var helper = new PurchaseHelper();
-                var purhcase = await helper.Purchase(productId);
-                if (purhcase == null)
+                var purchase = await helper.Purchase(productId);
+                if (purchase == null)
                 {
                     MessageBox.Show(AppResources.PURCHASE_FAILED, "");
                     return false;
@@ -708,20 +708,20 @@ namespace SolsaTo.ViewModels
                 // is acknowledged before it is recorded.
                 if (DeviceInfo.Platform == DevicePlatform.Android)
                 {
-                    if (purhcase.State == Plugin.InAppBilling.PurchaseState.PaymentPending || purhcase.State == Plugin.InAppBilling.PurchaseState.Purchasing)
+                    if (purchase.State == Plugin.InAppBilling.PurchaseState.PaymentPending || purchase.State == Plugin.InAppBilling.PurchaseState.Purchasing)
                     {
                         // android wait to be purchased
                         MessageBox.Show(AppResources.PURCHASE_PENDING, "");
                         return false;
                     }
-                    if (purhcase.State == Plugin.InAppBilling.PurchaseState.Purchased)
+                    if (purchase.State == Plugin.InAppBilling.PurchaseState.Purchased)
                     {
-                        await helper.AcknowledgePurchaseAsync(purhcase.PurchaseToken);
+                        await helper.AcknowledgePurchaseAsync(purchase.PurchaseToken);
                     }
                 }
 
                 // save it for later check
-                var item = PurchasedItem.FromBilling(purhcase);
+                var item = PurchasedItem.FromBilling(purchase);
                 lock (App.Config.PurchaseBag)
                 {
                     App.Config.PurchaseBag.Add(item);

@@ -15,7 +15,7 @@ namespace SolsaTo.ViewModels
         /// Lists only the monthly product, so the quarterly branch is not reached with this list.
         /// Products stays null when the store returns nothing.
         /// </summary>
-        public async Task InitProudcts()
+        public async Task InitProducts()
         {
             var helper = new PurchaseHelper();
             var products = await helper.GetProducts(new string[] {
@@ -47,7 +47,7 @@ namespace SolsaTo.ViewModels
         /// License properties are raised and a thank-you is shown only when Purchase reports
         /// success. Pending and failed purchases already showed their own message.
         /// </summary>
-        public async Task Buynow(string productId)
+        public async Task BuyNow(string productId)
         {
             if (await Purchase(productId))
             {

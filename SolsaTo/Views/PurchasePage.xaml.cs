@@ -46,7 +46,7 @@ public partial class PurchasePage : Popup {
 
 	async void Popup_Opened(object sender, PopupOpenedEventArgs e) {
 		try {
-			await vm.InitProudcts();
+			await vm.InitProducts();
 			lstProduct.HeightRequest = lstProduct.RowHeight * vm.Products.Count;
 		} catch (Exception ex) {
 			vm.ErrorHandling(ex);
@@ -61,9 +61,9 @@ public partial class PurchasePage : Popup {
         try {
 			switch (obj.ProductType) {
                 case ProductType.OneMonth: 
-					await vm.Buynow(AppConfig.product_monthly); break;
+					await vm.BuyNow(AppConfig.product_monthly); break;
                 case ProductType.ThreeMonth:
-					await vm.Buynow(AppConfig.product_quarterly); break;
+					await vm.BuyNow(AppConfig.product_quarterly); break;
             }
 			Close();
 		} catch (Exception ex) {
@@ -77,9 +77,9 @@ public partial class PurchasePage : Popup {
         try {
             switch (obj.ProductType) {
                 case ProductType.OneMonth: 
-					await vm.Buynow(AppConfig.product_monthly); break;
+					await vm.BuyNow(AppConfig.product_monthly); break;
                 case ProductType.ThreeMonth:
-					await vm.Buynow(AppConfig.product_quarterly); break;
+					await vm.BuyNow(AppConfig.product_quarterly); break;
             }
 			Close();
 		} catch (Exception ex) {
@@ -90,7 +90,7 @@ public partial class PurchasePage : Popup {
 
 	async void buy1(object sender, EventArgs e) {
         try {
-			await vm.Buynow(AppConfig.product_monthly); Close();
+			await vm.BuyNow(AppConfig.product_monthly); Close();
 		} catch (Exception ex) {
 			vm.ErrorHandling(ex, "Unable to purchase: ");
 		}
@@ -98,7 +98,7 @@ public partial class PurchasePage : Popup {
 
 	async void buy3(object sender, EventArgs e) {
         try {
-			await vm.Buynow(AppConfig.product_quarterly); Close();
+			await vm.BuyNow(AppConfig.product_quarterly); Close();
 		} catch (Exception ex) {
 			vm.ErrorHandling(ex, "Unable to purchase: ");
 		}

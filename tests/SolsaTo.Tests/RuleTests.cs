@@ -118,15 +118,15 @@ public class RuleTests
     public void Notification_text_names_the_peaks_and_my_location()
     {
         var updater = new SurgeUpdater();
-        Assert.Equal("", updater.GetNotifcationText(new List<SavedPin>()).Title);
-        Assert.Equal("No surge now", updater.GetNotifcationText(new() { Pin("My Location", 1, 1), Pin("A", 1, 1) }).Title);
+        Assert.Equal("", updater.GetNotificationText(new List<SavedPin>()).Title);
+        Assert.Equal("No surge now", updater.GetNotificationText(new() { Pin("My Location", 1, 1), Pin("A", 1, 1) }).Title);
 
-        var both = updater.GetNotifcationText(new() { Pin("My Location", 1, 1), Pin("A", 1.5, 1), Pin("B", 1, 1.8, "Black", "Black:1.8") });
+        var both = updater.GetNotificationText(new() { Pin("My Location", 1, 1), Pin("A", 1.5, 1), Pin("B", 1, 1.8, "Black", "Black:1.8") });
         Assert.Equal("UberX 1.5X at A; Black 1.8X at B", both.Title);
         Assert.Equal("My Location:No surge", both.Text);
 
         App.Config.NotificationThresholdB = 2;
-        var one = updater.GetNotifcationText(new() { Pin("My Location", 1.3, 1, full: "UberX:1.3"), Pin("A", 1.5, 1), Pin("B", 1, 1.8, "Black", "Black:1.8") });
+        var one = updater.GetNotificationText(new() { Pin("My Location", 1.3, 1, full: "UberX:1.3"), Pin("A", 1.5, 1), Pin("B", 1, 1.8, "Black", "Black:1.8") });
         Assert.Equal("Highest: Black 1.8X at B", one.Title);
         Assert.Equal("B:Black:1.8; My Location:UberX:1.3", one.Text);
         Assert.Equal(1.5, updater.HighestSurgeX);
@@ -136,7 +136,7 @@ public class RuleTests
         var other = Pin("A", 1, 1);
         other.HighestSurge = 1.4;
         other.HighestSurgeType = "UberXL";
-        Assert.Equal("Highest: UberXL 1.4X at A", updater.GetNotifcationText(new() { Pin("My Location", 1, 1), other }).Title);
+        Assert.Equal("Highest: UberXL 1.4X at A", updater.GetNotificationText(new() { Pin("My Location", 1, 1), other }).Title);
     }
 
     [Fact]

@@ -1,0 +1,10 @@
+namespace SolsaTo.ViewModels
+{
+    public class CrossTunnelViewModel : BaseViewModel
+    {
+        public CrossTunnelViewModel()
+        {
+
+        }
+    }
+}
