@@ -128,7 +128,7 @@ namespace SolsaTo
                 case 0:
                     var sunrise = new DateTime();
                     var sunset = new DateTime();
-                    var calculate = false;
+                    var cachedToday = false;
                     DateTime now = DateTime.Now;
 
                     if (App.RuntimeConfig.Sunrise != null && App.RuntimeConfig.Sunset != null)
@@ -136,11 +136,11 @@ namespace SolsaTo
                         var today = App.RuntimeConfig.Sunrise.Value.Date;
                         if (today.Equals(now.Date))
                         {
-                            calculate = true;
+                            cachedToday = true;
                         }
                     }
 
-                    if (!calculate)
+                    if (!cachedToday)
                     {
                         Innovative.SolarCalculator.SolarTimes times = new Innovative.SolarCalculator.SolarTimes(now.Date, lat, lon);
                         sunrise = times.Sunrise;

@@ -63,13 +63,13 @@ namespace SolsaTo
                 return;
             }
             // At most the first two map-checked filters are shown, one line each.
-            var trusted = App.Config.PriceFilter.Where(i => i.IsCheckedMap).Take(2).ToList();
+            var mapFilters = App.Config.PriceFilter.Where(i => i.IsCheckedMap).Take(2).ToList();
             int count = 0;
             var sb = new StringBuilder();
             bool hasHigh = false;
-            for (int i = 0; i < trusted.Count(); i++)
+            for (int i = 0; i < mapFilters.Count(); i++)
             {
-                var item = trusted[i];
+                var item = mapFilters[i];
                 var price = prices.FirstOrDefault(i => i.display_name.SafeEquals(item.Name, true));
                 if (price != null && price.surge_multiplier > 1)
                 {

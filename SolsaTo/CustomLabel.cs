@@ -41,9 +41,9 @@ namespace SolsaTo
                 return;
             }
 
-            var span1 = DateTime.Now - lastclick;
+            var sinceLastClick = DateTime.Now - lastclick;
             lastclick = DateTime.Now;
-            if (span1.TotalSeconds < 2)
+            if (sinceLastClick.TotalSeconds < 2)
             {
                 if (OnDoubleClicked != null)
                 {

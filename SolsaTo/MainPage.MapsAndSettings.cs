@@ -339,14 +339,14 @@ public partial class MainPage : ContentPage
         try
         {
             // Acts only on every third tap, so stray single taps do nothing.
-            xyz++;
-            if (xyz % 3 != 0)
+            debugTapCount++;
+            if (debugTapCount % 3 != 0)
                 return;
 
-            ThreadPool.GetMaxThreads(out int a1, out int a2);
-            ThreadPool.GetMinThreads(out int a3, out int a4);
-            ThreadPool.GetAvailableThreads(out int a5, out int a6);
-            MessageBox.Show($"Max1:{a1}, Max2:{a2}, Min1:{a3},Min2:{a4}, A1:{a5},A2:{a6}", "");
+            ThreadPool.GetMaxThreads(out int maxWorker, out int maxIo);
+            ThreadPool.GetMinThreads(out int minWorker, out int minIo);
+            ThreadPool.GetAvailableThreads(out int freeWorker, out int freeIo);
+            MessageBox.Show($"Max1:{maxWorker}, Max2:{maxIo}, Min1:{minWorker},Min2:{minIo}, A1:{freeWorker},A2:{freeIo}", "");
 
 
             PurchaseHelper ph = new PurchaseHelper();
@@ -385,9 +385,9 @@ public partial class MainPage : ContentPage
                         MessageBox.Show("ok", "");
                     }
                 }
-                catch (Exception eee)
+                catch (Exception receiptEx)
                 {
-                    MessageBox.Show(eee.ToString(), "");
+                    MessageBox.Show(receiptEx.ToString(), "");
                 }
             }
         }
@@ -424,10 +424,10 @@ public partial class MainPage : ContentPage
         // Handled is set first so the map's own my-location animation does not run alongside this
         // one.
         e.Handled = true;
-        Position _position = new Position(0, 0);
+        Position position = new Position(0, 0);
         try
         {
-            _position = await vm.GetMyPosition(5);
+            position = await vm.GetMyPosition(5);
             // Following resumes ten seconds after an explicit my-location tap.
             nextCenterTime = DateTime.Now.AddSeconds(10);
         }
@@ -439,10 +439,10 @@ public partial class MainPage : ContentPage
         {
             // (0,0) is the starting value, so it means no fix was obtained. A real position on
             // either zero line is also treated as unknown.
-            if (_position.Latitude != 0 && _position.Longitude != 0)
+            if (position.Latitude != 0 && position.Longitude != 0)
             {
                 await this.map.AnimateCamera(CameraUpdateFactory.NewCameraPosition(
-                    new CameraPosition(_position, App.Config.ZoomLevel)));
+                    new CameraPosition(position, App.Config.ZoomLevel)));
             }
         }
     }
@@ -459,10 +459,10 @@ public partial class MainPage : ContentPage
                 var d = Utils.Distance(e.Point.Latitude, e.Point.Longitude, pin.Position.Latitude, pin.Position.Longitude, 'K');
                 if (d < 0.4) //400米
                 {
-                    EditPinResult epr = await EditPinPopup.EditPin(pin);
-                    if (epr != null && epr.IsOk)
+                    EditPinResult editResult = await EditPinPopup.EditPin(pin);
+                    if (editResult != null && editResult.IsOk)
                     {
-                        if (epr.Mode == EditMode.Delete)
+                        if (editResult.Mode == EditMode.Delete)
                         {
                             this.map.Pins.Remove(pin);
                         }
@@ -478,12 +478,12 @@ public partial class MainPage : ContentPage
                 return;
             }
 
-            EditPinResult epr2 = await EditPinPopup.NewPin(e.Point);
-            if (epr2 == null || !epr2.IsOk)
+            EditPinResult newResult = await EditPinPopup.NewPin(e.Point);
+            if (newResult == null || !newResult.IsOk)
             {
                 return;
             }
-            this.map.Pins.Add(epr2.Pin);
+            this.map.Pins.Add(newResult.Pin);
         }
         catch (Exception ex)
         {

@@ -44,13 +44,13 @@ public partial class MainPage : ContentPage
         // or save pins.
         if (sender == null || !loaded) return;
 
-        var fca = (sender as Switch).BindingContext as PinGroup;
-        if (fca == null) return;
+        var group = (sender as Switch).BindingContext as PinGroup;
+        if (group == null) return;
         foreach (var pin in vm.Pins)
         {
-            if (pin.Group.SafeEquals(fca.Name))
+            if (pin.Group.SafeEquals(group.Name))
             {
-                pin.AlwaysRefresh = fca.IsChecked;
+                pin.AlwaysRefresh = group.IsChecked;
                 // The count is taken after each pin is set, so it already includes that pin. With
                 // a limit of 3 and 2 pins already on, the second pin of this group pushes the
                 // count to 4 and is reverted.
@@ -63,7 +63,7 @@ public partial class MainPage : ContentPage
                         // already switched on before it stay on, while the group switch itself
                         // shows off.
                         pin.AlwaysRefresh = false;
-                        fca.IsChecked = false;
+                        group.IsChecked = false;
                         await MessageBox.Toast(AppResources.MSG_EXCEED_ALWAYS_REFRESH);
                         break;
                     }
@@ -71,7 +71,7 @@ public partial class MainPage : ContentPage
                 else if (cnt > AppConfig.max_always_refresh_pins_allowed_free)
                 {
                     pin.AlwaysRefresh = false;
-                    fca.IsChecked = false;
+                    group.IsChecked = false;
                     await MessageBox.Toast(AppResources.MSG_EXCEED_ALWAYS_REFRESH);
                     break;
                 }
@@ -92,7 +92,7 @@ public partial class MainPage : ContentPage
         // Captures the old name before it is overwritten, because pins are matched to the group by
         // name string.
         var oldname = grp.Name;
-        var result = await MessageBox.Prompt(text: string.Empty, message: AppResources.SAVE_LOC_REGROUP_MSG, inputType: Acr.UserDialogs.InputType.Name, placeholder: grp.Name);
+        var result = await MessageBox.Prompt(title: string.Empty, message: AppResources.SAVE_LOC_REGROUP_MSG, inputType: Acr.UserDialogs.InputType.Name, placeholder: grp.Name);
         // An empty answer, or cancel, keeps the current name.
         if (result.IsNullOrEmpty()) return;
         grp.Name = result;

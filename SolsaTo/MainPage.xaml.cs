@@ -26,7 +26,7 @@ public partial class MainPage : ContentPage
     private int count;
     private MainViewModel vm;
     private bool loaded = false;
-    private int xyz = 0;
+    private int debugTapCount = 0;
     private bool drivertab_loaded;
     private int lastZoomValue;
     private DateTime lastCheckTheme = DateTime.MinValue;
@@ -342,14 +342,14 @@ public partial class MainPage : ContentPage
 
                 try
                 {
-                    var noDark = App.Config.IsDarkMode(p.Latitude, p.Longitude);
+                    var isDark = App.Config.IsDarkMode(p.Latitude, p.Longitude);
 
                     bool reload = true;
                     // The theme is reapplied only when IsDarkMode disagrees with the stored
                     // LastTheme: true with "dark", or false with "light", means no change.
-                    if (noDark && App.Config.LastTheme.SafeEquals("dark", true))
+                    if (isDark && App.Config.LastTheme.SafeEquals("dark", true))
                         reload = false;
-                    else if (!noDark && App.Config.LastTheme.SafeEquals("light", true))
+                    else if (!isDark && App.Config.LastTheme.SafeEquals("light", true))
                         reload = false;
                     else
                         reload = true;
@@ -426,7 +426,7 @@ public partial class MainPage : ContentPage
         }
     }
 
-    private object obj = new object();
+    private object pinLock = new object();
     private async void Vm_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == null) return;
@@ -488,7 +488,7 @@ public partial class MainPage : ContentPage
                 {
                     try
                     {
-                        lock (obj)
+                        lock (pinLock)
                         {
                             // The my-location marker is found by its label, in either of the two
                             // languages it may carry.
@@ -577,13 +577,13 @@ public partial class MainPage : ContentPage
                                         else
                                         {
                                             var ll = vm.GetLastKnownPosition();
-                                            var noDark = App.Config.IsDarkMode(ll.Latitude, ll.Longitude);
+                                            var isDark = App.Config.IsDarkMode(ll.Latitude, ll.Longitude);
 
-                                            var pinView = new BindingPinView(data.Prices, noDark);
+                                            var pinView = new BindingPinView(data.Prices, isDark);
                                             // The icon cache key combines the displayed text and
                                             // the theme, so a theme change produces a new bitmap
                                             // instead of reusing the old one.
-                                            var key = $"disp={pinView.Display};isDark={noDark}";
+                                            var key = $"disp={pinView.Display};isDark={isDark}";
                                             var icon = BitmapDescriptorFactory.FromView(() => pinView, key);
                                             if (icon != null)
                                                 pin.Icon = icon;

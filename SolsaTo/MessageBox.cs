@@ -33,10 +33,9 @@ namespace SolsaTo
             await toast.Show();
         }
 
-        public static async Task<string> Prompt(string text, string message, InputType inputType, string placeholder = "")
+        public static async Task<string> Prompt(string title, string message, InputType inputType, string placeholder = "")
         {
-            // The text argument is the title.
-            var iPrompt = await UserDialogs.Instance.PromptAsync(message, text, Resx.AppResources.TEXT_OK, Resx.AppResources.TEXT_CANCEL, placeholder, inputType);
+            var iPrompt = await UserDialogs.Instance.PromptAsync(message, title, Resx.AppResources.TEXT_OK, Resx.AppResources.TEXT_CANCEL, placeholder, inputType);
             // The 500 ms delay lets the dialog finish closing before the caller continues.
             await Task.Delay(500);
             if (iPrompt.Ok)

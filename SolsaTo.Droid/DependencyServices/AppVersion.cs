@@ -1,7 +1,6 @@
-using B = Android.Content;
 using SolsaTo.DependencyServices;
 
-using A = Android.Content.PM;
+using Android.Content.PM;
 
 namespace SolsaTo.Droid.DependencyServices
 {
@@ -12,17 +11,17 @@ namespace SolsaTo.Droid.DependencyServices
     {
         public string GetVersion()
         {
-            var _context = global::Android.App.Application.Context;
-            A.PackageManager manager = _context.PackageManager;
-            A.PackageInfo info = manager.GetPackageInfo(_context.PackageName, 0);
+            var context = global::Android.App.Application.Context;
+            PackageManager manager = context.PackageManager;
+            PackageInfo info = manager.GetPackageInfo(context.PackageName, 0);
             return info.VersionName;
         }
 
         public string GetBuild()
         {
-            var _context = global::Android.App.Application.Context;
-            A.PackageManager manager = _context.PackageManager;
-            A.PackageInfo info = manager.GetPackageInfo(_context.PackageName, 0);
+            var context = global::Android.App.Application.Context;
+            PackageManager manager = context.PackageManager;
+            PackageInfo info = manager.GetPackageInfo(context.PackageName, 0);
             // The integer build number, returned as text.
             return info.VersionCode.ToString();
         }

@@ -15,19 +15,19 @@ namespace SolsaTo.Converters
         {
             if (value is decimal)
             {
-                var radius = (decimal)value;
+                var number = (decimal)value;
                 if (parameter != null && parameter.ToString().ToLower().Equals("true"))
                 {
-                    if (radius == 0)
+                    if (number == 0)
                     {
                         return "";
                     }
 
                     // The result is discarded; the return below formats it.
-                    radius.ToString("#,###.##");
+                    number.ToString("#,###.##");
                 }
                 // "#,##0.##" prints 0 as "0" and 0.5 as "0.5".
-                return radius.ToString("#,##0.##");
+                return number.ToString("#,##0.##");
             }
             else if (value is int)
             {

@@ -12,7 +12,7 @@ namespace SolsaTo.Data
         private string name;
         private bool check;
         private bool checkMap;
-        private string map1;
+        private string initial;
         private bool checkNotification;
         /// <summary>
         /// The attribute sits on the private field; Newtonsoft does not serialize private fields by
@@ -20,7 +20,7 @@ namespace SolsaTo.Data
         /// </summary>
         [JsonIgnore]
         private decimal? quotePrice;
-        private decimal? basePrice0;
+        private decimal? basePriceForDisp;
         private decimal? basePrice;
         private decimal? basePrice2;
         private decimal? basePrice3;
@@ -59,11 +59,11 @@ namespace SolsaTo.Data
         }
         public string Initial
         {
-            get => map1;
+            get => initial;
 
             set
             {
-                SetProperty(ref map1, value);
+                SetProperty(ref initial, value);
             }
         }
 
@@ -92,11 +92,11 @@ namespace SolsaTo.Data
         /// </summary>
         public decimal? BasePriceForDisp
         {
-            get => basePrice0;
+            get => basePriceForDisp;
 
             set
             {
-                SetProperty(ref basePrice0, value);
+                SetProperty(ref basePriceForDisp, value);
             }
         }
 

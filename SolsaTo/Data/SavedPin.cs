@@ -19,8 +19,8 @@ namespace SolsaTo.Data
         private bool check;
         private int priceIdx;
         private ObservableCollection<string> basePriceList = null;
-        private string highSurType;
-        private string fullDesc;
+        private string highestSurgeType;
+        private string fullSurge;
 
         public double Latitude { get; set; }
         public double Longitude { get; set; }
@@ -135,11 +135,11 @@ namespace SolsaTo.Data
         {
             get
             {
-                return highSurType;
+                return highestSurgeType;
             }
             set
             {
-                SetProperty(ref highSurType, value);
+                SetProperty(ref highestSurgeType, value);
                 OnPropertyChanged(nameof(Title));
             }
         }
@@ -178,11 +178,11 @@ namespace SolsaTo.Data
         {
             get
             {
-                return fullDesc;
+                return fullSurge;
             }
             set
             {
-                SetProperty(ref fullDesc, value);
+                SetProperty(ref fullSurge, value);
             }
         }
 

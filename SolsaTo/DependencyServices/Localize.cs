@@ -84,9 +84,9 @@ namespace SolsaTo.DependencyServices
                 {
                     try
                     {
-                        var availLangs = ToDotnetFallbackLanguage(new PlatformCulture(netLanguage));
-                        Console.WriteLine(netLanguage + " failed, trying " + availLangs + " (" + ex1.Message + ")");
-                        ci = new CultureInfo(availLangs);
+                        var fallbackLanguage = ToDotnetFallbackLanguage(new PlatformCulture(netLanguage));
+                        Console.WriteLine(netLanguage + " failed, trying " + fallbackLanguage + " (" + ex1.Message + ")");
+                        ci = new CultureInfo(fallbackLanguage);
                     }
                     catch (CultureNotFoundException ex2)
                     {

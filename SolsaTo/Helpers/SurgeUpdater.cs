@@ -144,11 +144,11 @@ public class SurgeUpdater
 
                                         // Measured against the last successful update; a pin never
                                         // updated gets a span large enough to clear its trend.
-                                        var dmins = DateTime.Now - pin.LastUpdateTime;
+                                        var elapsedTime = DateTime.Now - pin.LastUpdateTime;
                                         foreach (var price in estimate.prices) {
                                             // Trends are only carried over for data under 10
                                             // minutes old from the same place.
-                                            if (myLastLocTooFar || dmins.TotalMinutes > 10) {
+                                            if (myLastLocTooFar || elapsedTime.TotalMinutes > 10) {
 
                                                 price.trend = "";
                                             }
@@ -385,8 +385,8 @@ public class SurgeUpdater
     {
         if (string.IsNullOrEmpty(str))
             return "";
-        using (var md5 = System.Security.Cryptography.SHA256.Create()) {
-            byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(str));
+        using (var sha256 = System.Security.Cryptography.SHA256.Create()) {
+            byte[] hash = sha256.ComputeHash(Encoding.UTF8.GetBytes(str));
             return (BitConverter.ToUInt32(hash, 0) % 1000000).ToString();
         }
     }

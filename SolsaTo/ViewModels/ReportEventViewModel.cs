@@ -15,11 +15,11 @@ namespace SolsaTo.ViewModels
 {
     public class ReportEventViewModel : BaseViewModel
     {
-        private string myAddr;
+        private string address;
         public string Address
         {
-            get { return myAddr; }
-            set { SetProperty(ref myAddr, value); }
+            get { return address; }
+            set { SetProperty(ref address, value); }
         }
 
         private async Task ReverseGeocodeLocationAsync(double lat, double lon)
@@ -92,37 +92,37 @@ namespace SolsaTo.ViewModels
             set { SetProperty(ref type, value); }
         }
 
-        private bool isTck;
+        private bool isTicket;
         public bool IsTicket
         {
-            get { return isTck; }
-            set { SetProperty(ref isTck, value); }
+            get { return isTicket; }
+            set { SetProperty(ref isTicket, value); }
         }
-        private bool isRb;
+        private bool isRoadblock;
         public bool IsRoadblock
         {
-            get { return isRb; }
-            set { SetProperty(ref isRb, value); }
+            get { return isRoadblock; }
+            set { SetProperty(ref isRoadblock, value); }
         }
-        private bool isRw;
+        private bool isRoadworks;
         public bool IsRoadworks
         {
-            get { return isRw; }
-            set { SetProperty(ref isRw, value); }
+            get { return isRoadworks; }
+            set { SetProperty(ref isRoadworks, value); }
         }
 
-        private bool isAcct;
+        private bool isAccident;
         public bool IsAccident
         {
-            get { return isAcct; }
-            set { SetProperty(ref isAcct, value); }
+            get { return isAccident; }
+            set { SetProperty(ref isAccident, value); }
         }
 
-        private string reportAt;
+        private string reportedAt;
         public string ReportedAt
         {
-            get { return reportAt; }
-            set { SetProperty(ref reportAt, value); }
+            get { return reportedAt; }
+            set { SetProperty(ref reportedAt, value); }
         }
         private string desc;
 
@@ -132,18 +132,18 @@ namespace SolsaTo.ViewModels
             set { SetProperty(ref desc, value); }
         }
 
-        private int v_count;
+        private int verifyCount;
         public int VerifyCount
         {
-            get { return v_count; }
-            set { SetProperty(ref v_count, value); }
+            get { return verifyCount; }
+            set { SetProperty(ref verifyCount, value); }
         }
 
-        private int d_count;
+        private int disputeCount;
         public int DisputeCount
         {
-            get { return d_count; }
-            set { SetProperty(ref d_count, value); }
+            get { return disputeCount; }
+            set { SetProperty(ref disputeCount, value); }
         }
 
         private int viewHeight;

@@ -44,8 +44,8 @@ public partial class ReportPage : Popup
             frmView.IsVisible = true;
             frmNew.IsVisible = false;
             
-            var tgr = new TapGestureRecognizer();
-            tgr.Tapped += async (sender, e) =>
+            var imageTap = new TapGestureRecognizer();
+            imageTap.Tapped += async (sender, e) =>
             {
                 Close();
 
@@ -55,7 +55,7 @@ public partial class ReportPage : Popup
 
                 await ReportPage.ViewAlert(evnt);
             };
-            img.GestureRecognizers.Add(tgr);
+            img.GestureRecognizers.Add(imageTap);
             
             this.Size = new Size(380, vm.ViewerHeight);
         }
