@@ -93,7 +93,7 @@ namespace SolsaTo
             // No surging product shows "1.0" in the largest font.
             if (count == 0)
             {
-                _display = $"1.0";
+                _display = "1.0";
                 frame.FontSize = largeFontSize + 3;
                 frame.BackgroundColor = noSurgeColor;
             }

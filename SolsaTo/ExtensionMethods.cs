@@ -52,12 +52,11 @@ namespace SolsaTo
                         // while the loop ran.
                         if (n >= 0 && n < sorted.Count)
                         {
-                            var o = i;
-                            if (n != o)
+                            if (n != i)
                             {
                                 try
                                 {
-                                    collection.Move(n, o);
+                                    collection.Move(n, i);
                                 } 
                                 catch (Exception ex) { Helpers.Utils.TrackError(ex); }
                             }

@@ -71,8 +71,7 @@ namespace SolsaTo
         {
             // Shares the folder with Insert keys, so a key starting with "alert_" would collide.
             var filepath = Path.Combine(cacheDir, "alert_" + alertId);
-            var exists = File.Exists(filepath);
-            return exists;
+            return File.Exists(filepath);
         }
 
         public void KeepAlertLog(string alertId)

@@ -9,10 +9,6 @@ namespace SolsaTo
 /// </summary>
 public static class ImageResizer
 {
-    static ImageResizer()
-    {
-    }
-
     /// <summary>
     /// Runs synchronously despite the Task return type.
     /// </summary>

@@ -110,7 +110,7 @@ public partial class MainPage : ContentPage
                 var r = await DisplayAlert("", AppResources.BACKGROUND_LOCATION_DECLARE, AppResources.TEXT_OK, AppResources.TEXT_CANCEL);
                 if (r)
                 {
-                    PermissionStatus status2 = await Permissions.RequestAsync<Permissions.LocationAlways>();
+                    await Permissions.RequestAsync<Permissions.LocationAlways>();
                 }
                 return;
             }
@@ -200,7 +200,7 @@ public partial class MainPage : ContentPage
                     var lastpos = vm.GetLastKnownPosition();
                     // The solar times are computed for today's date at the last known position, so
                     // the automatic switch depends on where the driver last was.
-                    Innovative.SolarCalculator.SolarTimes solarTimes = new Innovative.SolarCalculator.SolarTimes(now.Date, (Innovative.Geometry.Angle)lastpos.Latitude, (Innovative.Geometry.Angle)lastpos.Longitude);
+                    Innovative.SolarCalculator.SolarTimes solarTimes = new Innovative.SolarCalculator.SolarTimes(now.Date, lastpos.Latitude, lastpos.Longitude);
                     sunrise = solarTimes.Sunrise;
                     sunset = solarTimes.Sunset;
                     App.RuntimeConfig.Sunrise = sunrise;

@@ -85,7 +85,7 @@ public partial class MainPage : ContentPage
         if (sender == null || !loaded) return;
 
         var label = sender as CustomLabel;
-        var grp = (label as BindableObject).BindingContext as PinGroup;
+        var grp = label.BindingContext as PinGroup;
 
         if (grp == null) return;
 

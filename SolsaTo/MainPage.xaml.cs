@@ -23,7 +23,6 @@ namespace SolsaTo;
 public partial class MainPage : ContentPage
 {
     #region Private Members
-    private int count;
     private MainViewModel vm;
     private bool loaded = false;
     private int debugTapCount = 0;
@@ -244,8 +243,8 @@ public partial class MainPage : ContentPage
                 App.Config.ValidatePriceFilter();
             });
 
-            slid_notification_threshold.Value = (double)App.Config.NotificationThreshold;
-            slid_notification_thresholdB.Value = (double)App.Config.NotificationThresholdB;
+            slid_notification_threshold.Value = App.Config.NotificationThreshold;
+            slid_notification_thresholdB.Value = App.Config.NotificationThresholdB;
             surgeIcon.SetSurge(App.Config.NotificationThreshold);
             surgeIconB.SetSurge(App.Config.NotificationThresholdB);
             lblVersion.Text = $"v{DependencyService.Get<IAppVersion>().GetVersion()}";
@@ -302,7 +301,7 @@ public partial class MainPage : ContentPage
                     // app goes to the background. The ResumeMessage handler calls
                     // InitIntervalTimer again to start a new loop. The catch path below returns
                     // true, so an exception keeps the timer alive.
-                    return !App.InBackground || false;
+                    return !App.InBackground;
                 }
                 catch (Exception ex)
                 {

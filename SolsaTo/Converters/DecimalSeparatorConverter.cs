@@ -22,9 +22,6 @@ namespace SolsaTo.Converters
                     {
                         return "";
                     }
-
-                    // The result is discarded; the return below formats it.
-                    number.ToString("#,###.##");
                 }
                 // "#,##0.##" prints 0 as "0" and 0.5 as "0.5".
                 return number.ToString("#,##0.##");

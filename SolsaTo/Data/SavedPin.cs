@@ -233,8 +233,7 @@ namespace SolsaTo.Data
         {
             // A non-SavedPin argument throws InvalidCastException; null returns 0.
             SavedPin pin = (SavedPin)obj;
-            if (pin == null
-                || this == null)
+            if (pin == null)
             {
                 return 0;
             }

@@ -83,7 +83,6 @@ namespace SolsaTo.Helpers
                 }
                 sb1.Length -= 1;
                 sb1.Append("]");
-                ret.Locations = new List<CrossTunnelLocationInfo>();
                 ret.Locations = JsonConvert.DeserializeObject<List<CrossTunnelLocationInfo>>(sb1.ToString());
                 return ret;
             }

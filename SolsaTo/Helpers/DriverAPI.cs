@@ -101,8 +101,6 @@ namespace SolsaTo.Helpers
 
             var handler = new JwtSecurityTokenHandler();
             var token = handler.CreateToken(tokenDescriptor);
-            handler.WriteToken(token);
-
             return handler.WriteToken(token);
         }
 
@@ -402,7 +400,7 @@ namespace SolsaTo.Helpers
         public async Task<DriverConfig> GetDriverConfig(string riderId)
         {
             var ts = DateTimeOffset.Now.ToUnixTimeMilliseconds();
-            var url = baseUrl + $"/driver/cfg/get?riderId=" + riderId;
+            var url = baseUrl + "/driver/cfg/get?riderId=" + riderId;
 
             var client = GetHttpClient();
             var req = new HttpRequestMessage(HttpMethod.Get, url);

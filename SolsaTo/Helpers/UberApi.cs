@@ -194,7 +194,6 @@ public class UberApi : BaseApi
     {
         var plusRange = 1;
         var responseString = String.Empty;
-        int retries = 0;
         long ts_started = DateTimeOffset.Now.ToUnixTimeMilliseconds();
         // The coordinates are written in en-US, so a locale using a comma as decimal separator
         // does not change the query string.
@@ -203,7 +202,6 @@ public class UberApi : BaseApi
             (lat + 0.001).ToEnString(), (lon + 0.001).ToEnString(), App.Config.UberApiBaseUrl);
 
         try {
-            retries++;
             // Demo mode returns fixed products after a random 1–2 second delay without any network
             // call or token.
             if (App.RuntimeConfig.IsGhost) {

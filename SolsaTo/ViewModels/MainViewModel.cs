@@ -101,11 +101,9 @@ namespace SolsaTo.ViewModels
                 {
                     lock (App.Config.RequestTimeStamps)
                     {
-                        var c = App.Config.RequestTimeStamps
+                        return App.Config.RequestTimeStamps
                             .Where(x => x >= DateTime.Now.ToUniversalTime().AddHours(-1))
                             .Count();
-
-                        return c;
                     }
                 }
                 catch (Exception ex)

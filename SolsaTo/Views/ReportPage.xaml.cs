@@ -136,9 +136,8 @@ public partial class ReportPage : Popup
             var result = await MediaPicker.CapturePhotoAsync();
             if (result != null)
             {
-                var bytes = new byte[] { };
                 using var stream = await result.OpenReadAsync();
-                bytes = stream.ToByteArray();
+                var bytes = stream.ToByteArray();
 
                 image.Source = ImageSource.FromStream(() => new MemoryStream(bytes));
                 var scale = 0.5f;
@@ -180,9 +179,8 @@ public partial class ReportPage : Popup
             var result = await MediaPicker.PickPhotoAsync();
             if (result != null)
             {
-                var bytes = new byte[] { };
                 using var stream = await result.OpenReadAsync();
-                bytes = stream.ToByteArray();
+                var bytes = stream.ToByteArray();
 
                 image.Source = ImageSource.FromStream(() => new MemoryStream(bytes));
                 

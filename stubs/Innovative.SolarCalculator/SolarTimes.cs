@@ -1,24 +1,10 @@
 // Stand-in for Innovative.SolarCalculator: sunrise and sunset by the NOAA sunrise equation.
-namespace Innovative.Geometry
-{
-    public struct Angle
-    {
-        public double Degrees { get; }
-        public Angle(double degrees) { Degrees = degrees; }
-        public static explicit operator Angle(double degrees) => new Angle(degrees);
-    }
-}
-
 namespace Innovative.SolarCalculator
 {
-    using Innovative.Geometry;
-
     public class SolarTimes
     {
         readonly DateTime date;
         readonly double latitude, longitude;
-
-        public SolarTimes(DateTime forDate, Angle latitude, Angle longitude) : this(forDate, latitude.Degrees, longitude.Degrees) { }
 
         public SolarTimes(DateTime forDate, double latitude, double longitude)
         {
