@@ -58,7 +58,7 @@ namespace SolsaTo
             if (prices == null)
             {
                 _display = "";
-                frame.BackgroundColor = Color.FromArgb("#66666600");
+                frame.BackgroundColor = noSurgeColor;
 
                 return;
             }

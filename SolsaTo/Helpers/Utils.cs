@@ -55,12 +55,12 @@ namespace SolsaTo.Helpers
 
         private static double deg2rad(double deg)
         {
-            return (deg * 3.141592653589793D / 180.0);
+            return (deg * Math.PI / 180.0);
         }
 
         private static double rad2deg(double rad)
         {
-            return (rad / 3.141592653589793 * 180.0);
+            return (rad / Math.PI * 180.0);
         }
 
         public static void SendPush(string title, string message)
