@@ -8,7 +8,7 @@ namespace SolsaTo.Tests;
 public class SurgeTests
 {
     [Fact]
-    public void J10_refresh_now_is_premium_and_refreshes_at_once()
+    public void Refresh_now_is_premium_and_refreshes_at_once()
     {
         using var h = new Harness();
         h.BasePrices();
@@ -27,7 +27,7 @@ public class SurgeTests
     }
 
     [Fact]
-    public void J24_fare_type_switches_are_saved_and_a_map_choice_asks_for_a_one_letter_initial()
+    public void Fare_type_switches_are_saved_and_a_map_choice_asks_for_a_one_letter_initial()
     {
         using var h = new Harness();
         h.BasePrices();
@@ -54,7 +54,7 @@ public class SurgeTests
     }
 
     [Fact]
-    public void J25_base_prices_are_quoted_copied_and_saved_and_surge_is_fare_over_base_price()
+    public void Base_prices_are_quoted_copied_and_saved_and_surge_is_fare_over_base_price()
     {
         using var h = new Harness();
         h.GivePremium();
@@ -98,7 +98,7 @@ public class SurgeTests
 public class AccountTests
 {
     [Fact]
-    public void J26_the_store_lists_its_offer_and_purchase_and_restore_stay_unpaid()
+    public void The_store_lists_its_offer_and_purchase_and_restore_stay_unpaid()
     {
         using var h = new Harness();
         h.Phone.Tap("Settings");
@@ -124,7 +124,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J27_account_buttons_sign_in_again_log_out_and_show_usage_support_and_version()
+    public void Account_buttons_sign_in_again_log_out_and_show_usage_support_and_version()
     {
         using var h = new Harness();
         string token;
@@ -157,7 +157,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J28_in_the_background_and_online_the_service_refreshes_surge_and_notifies_past_the_threshold()
+    public void In_the_background_and_online_the_service_refreshes_surge_and_notifies_past_the_threshold()
     {
         using var h = new Harness();
         h.BasePrices();

@@ -11,7 +11,7 @@ public class DriverTests
     static bool Online(string rider) => Harness.Server.Drivers.TryGetValue(rider, out var d) && (bool)d["Online"];
 
     [Fact]
-    public void J8_going_online_uploads_the_location_and_going_offline_sends_offline()
+    public void Going_online_uploads_the_location_and_going_offline_sends_offline()
     {
         using var h = new Harness();
         h.Phone.Set("Offline", "on");
@@ -27,7 +27,7 @@ public class DriverTests
     }
 
     [Fact]
-    public void J15_drivers_nearby_are_premium_and_show_grouped_by_geohash_at_low_zoom()
+    public void Drivers_nearby_are_premium_and_show_grouped_by_geohash_at_low_zoom()
     {
         using var h = new Harness(prefs: p => p.Preferences.Set("DriverMapZoomLevel", 11.0));
         h.Phone.Set("Offline", "on");
@@ -54,7 +54,7 @@ public class DriverTests
     }
 
     [Fact]
-    public void J16_a_road_event_is_reported_with_type_and_text_and_too_far_a_press_is_refused()
+    public void A_road_event_is_reported_with_type_and_text_and_too_far_a_press_is_refused()
     {
         using var h = new Harness();
         h.Phone.Tap("Drivers");
@@ -79,7 +79,7 @@ public class DriverTests
 public class EventTests
 {
     [Fact]
-    public void J17_an_event_pin_opens_the_report_which_is_verified_once_and_its_photo_opens_full_screen()
+    public void An_event_pin_opens_the_report_which_is_verified_once_and_its_photo_opens_full_screen()
     {
         using var h = new Harness();
         h.GivePremium();
@@ -110,7 +110,7 @@ public class EventTests
     }
 
     [Fact]
-    public void J18_alerts_notify_up_to_three_new_events_within_a_kilometre_each_once()
+    public void Alerts_notify_up_to_three_new_events_within_a_kilometre_each_once()
     {
         using var h = new Harness();
         for (int i = 1; i <= 4; i++) Harness.Report("Roadblock", Harness.Lat + 0.001 * i, Harness.Lon);

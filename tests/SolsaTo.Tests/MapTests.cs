@@ -17,7 +17,7 @@ public class MapTests
     });
 
     [Fact]
-    public void J4_sleep_saves_requests_and_resume_restarts_the_timer_and_checks_the_purchase()
+    public void Sleep_saves_requests_and_resume_restarts_the_timer_and_checks_the_purchase()
     {
         using var h = new Harness(prefs: p =>
         {
@@ -44,7 +44,7 @@ public class MapTests
     }
 
     [Fact]
-    public void J5_saved_pins_show_on_the_map_with_surge_icons_and_my_location_follows_the_gps()
+    public void Saved_pins_show_on_the_map_with_surge_icons_and_my_location_follows_the_gps()
     {
         using var h = new Harness(prefs: p =>
         {
@@ -65,7 +65,7 @@ public class MapTests
     }
 
     [Fact]
-    public void J9_the_interval_timer_refreshes_surge_of_pins_in_range_and_adds_new_fare_types()
+    public void The_interval_timer_refreshes_surge_of_pins_in_range_and_adds_new_fare_types()
     {
         using var h = new Harness(prefs: p =>
         {

@@ -10,7 +10,7 @@ public class PinTests
     const double FarLat = 22.3300, FarLon = 114.1900;
 
     [Fact]
-    public void J6_long_press_far_from_pins_adds_a_named_pin_and_a_free_user_at_the_limit_gets_the_purchase_page()
+    public void Long_press_far_from_pins_adds_a_named_pin_and_a_free_user_at_the_limit_gets_the_purchase_page()
     {
         using var h = new Harness();
         h.Phone.LongPress("map", FarLat, FarLon);
@@ -30,7 +30,7 @@ public class PinTests
     }
 
     [Fact]
-    public void J7_pins_are_renamed_regrouped_and_deleted_from_map_list_and_storage()
+    public void Pins_are_renamed_regrouped_and_deleted_from_map_list_and_storage()
     {
         using var h = new Harness(prefs: p => Harness.SavedPins(p, new SavedPin { Name = "My Location" },
             new SavedPin { Name = "Harbour", Latitude = FarLat, Longitude = FarLon }, new SavedPin { Name = "Pier", Latitude = 22.35, Longitude = 114.2 }));
@@ -63,7 +63,7 @@ public class ListTests
     };
 
     [Fact]
-    public void J11_always_refresh_keeps_the_free_limit_and_the_price_index_is_saved()
+    public void Always_refresh_keeps_the_free_limit_and_the_price_index_is_saved()
     {
         using var h = new Harness(prefs: p => Harness.SavedPins(p, ThreePins));
         h.Phone.Tap("List");
@@ -83,7 +83,7 @@ public class ListTests
     }
 
     [Fact]
-    public void J12_group_switch_sets_its_pins_and_a_double_tap_renames_the_group()
+    public void Group_switch_sets_its_pins_and_a_double_tap_renames_the_group()
     {
         using var h = new Harness(prefs: p => Harness.SavedPins(p, ThreePins));
         h.GivePremium();
@@ -100,7 +100,7 @@ public class ListTests
     }
 
     [Fact]
-    public void J13_clear_removes_every_pin_but_my_location_after_confirmation()
+    public void Clear_removes_every_pin_but_my_location_after_confirmation()
     {
         using var h = new Harness(prefs: p => Harness.SavedPins(p, ThreePins));
         h.Phone.Tap("List");
@@ -115,7 +115,7 @@ public class ListTests
     }
 
     [Fact]
-    public void J14_backup_and_restore_are_premium_and_restore_merges_new_valid_pins()
+    public void Backup_and_restore_are_premium_and_restore_merges_new_valid_pins()
     {
         using var h = new Harness(prefs: p => Harness.SavedPins(p, ThreePins));
         h.Phone.Tap("List");

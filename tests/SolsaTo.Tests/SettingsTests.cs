@@ -8,7 +8,7 @@ namespace SolsaTo.Tests;
 public class SettingsTests
 {
     [Fact]
-    public void J19_update_interval_of_one_or_two_minutes_is_premium_only()
+    public void Update_interval_of_one_or_two_minutes_is_premium_only()
     {
         using var h = new Harness();
         h.Phone.Tap("Settings");
@@ -27,7 +27,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void J20_thresholds_are_rounded_stored_and_shown_on_the_surge_icons_and_the_radius_is_stored()
+    public void Thresholds_are_rounded_stored_and_shown_on_the_surge_icons_and_the_radius_is_stored()
     {
         using var h = new Harness();
         h.Phone.Tap("Settings");
@@ -46,7 +46,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void J21_theme_choice_styles_the_app_and_both_maps()
+    public void Theme_choice_styles_the_app_and_both_maps()
     {
         using var h = new Harness();
         h.Phone.Tap("Settings");
@@ -67,7 +67,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void J22_language_choice_rebuilds_the_page_in_that_language()
+    public void Language_choice_rebuilds_the_page_in_that_language()
     {
         try
         {
@@ -94,7 +94,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void J23_background_job_off_is_stored_and_the_service_is_then_not_started()
+    public void Background_job_off_is_stored_and_the_service_is_then_not_started()
     {
         using (var h = new Harness())
         {

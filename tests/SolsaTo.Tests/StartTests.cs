@@ -6,7 +6,7 @@ namespace SolsaTo.Tests;
 public class StartTests
 {
     [Fact]
-    public void J1_start_opens_login_when_signed_out_and_main_page_when_signed_in()
+    public void Start_opens_login_when_signed_out_and_main_page_when_signed_in()
     {
         // No sign-in service answers here, so the login page stays.
         using (var h = new Harness(signedIn: false, prefs: p => p.Preferences.Set("UberLoginBaseUrl", "http://127.0.0.1:9")))
@@ -22,7 +22,7 @@ public class StartTests
     }
 
     [Fact]
-    public void J2_sign_in_exchanges_the_code_and_stores_the_profile()
+    public void Sign_in_exchanges_the_code_and_stores_the_profile()
     {
         using var h = new Harness(signedIn: false);
         h.Phone.WaitFor(() => h.Phone.Top is MainPage, what: "main page after sign-in");
@@ -34,7 +34,7 @@ public class StartTests
     }
 
     [Fact]
-    public void J3_demo_user_gets_the_main_page_and_fares_without_network()
+    public void Demo_user_gets_the_main_page_and_fares_without_network()
     {
         using var h = new Harness(signedIn: false, userName: "demo", prefs: p =>
         {
