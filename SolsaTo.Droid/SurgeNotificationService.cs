@@ -66,7 +66,7 @@ namespace SolsaTo.Droid
                                                 if (updater.HighestSurgeX >= App.Config.NotificationThreshold ||
                                                     updater.HighestSurgeB >= App.Config.NotificationThresholdB)
                                                 {
-                                                    LocalNotificationsImplementation.NotificationIconId = 2130903040;
+                                                    LocalNotificationsImplementation.NotificationIconId = Resource.Drawable.tiny;
                                                     // Seconds since 1 January of this year, e.g. 2
                                                     // January 00:00:10 gives 86410. This fits in an int
                                                     // and keeps each notification from replacing the
