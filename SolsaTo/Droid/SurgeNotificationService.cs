@@ -68,8 +68,8 @@ namespace SolsaTo.Droid
                     if (App.InBackground && App.Config.IsActive)
                     {
                         if (!isStarted) return false;
-                        var lp = App.Config.LastUpdateTime;
-                        if ((System.DateTime.Now - lp).TotalMinutes > App.Config.MyUpdateInterval)
+                        var lastUpdate = App.Config.LastUpdateTime;
+                        if ((System.DateTime.Now - lastUpdate).TotalMinutes > App.Config.MyUpdateInterval)
                         {
                             App.Config.LastUpdateTime = System.DateTime.Now;
                             Task.Factory.StartNew(async () =>
@@ -85,14 +85,14 @@ namespace SolsaTo.Droid
                                     
                                     if (pins != null && pins.Count > 0)
                                     {
-                                        var noti = update.GetNotificationText(pins);
+                                        var content = update.GetNotificationText(pins);
                                         if (update.HighestSurgeX >= App.Config.NotificationThreshold
                                            || update.HighestSurgeB >= App.Config.NotificationThresholdB
                                            )
                                         {
                                             var now = System.DateTime.Now;
                                             var ts = (int)(now.Subtract(new DateTime(DateTime.Now.Year, 1, 1)).TotalSeconds);
-                                            Utils.SendPush(ts, noti.Title, noti.Text);
+                                            Utils.SendPush(ts, content.Title, content.Text);
                                         }
                                     }
                                     update.CheckAlertAndPush(p.Latitude, p.Longitude);

@@ -25,28 +25,28 @@ namespace SolsaTo.Helpers
                 var response = await client.SendAsync(request);
                 js = await response.Content.ReadAsStringAsync();
 
-                var split1 = js.Split(new string[] { "trafficInfoObject.journey=[];" }, StringSplitOptions.RemoveEmptyEntries);
-                var b1 = split1[0].IndexOf('{');
-                var b2 = split1[0].IndexOf('}');
-                var sb1 = new StringBuilder();
-                sb1.Append("[");
-                while (b1 >= 0 && b2 > b1)
+                var parts = js.Split(new string[] { "trafficInfoObject.journey=[];" }, StringSplitOptions.RemoveEmptyEntries);
+                var start = parts[0].IndexOf('{');
+                var end = parts[0].IndexOf('}');
+                var sb = new StringBuilder();
+                sb.Append("[");
+                while (start >= 0 && end > start)
                 {
-                    sb1.Append(split1[0].Substring(b1, b2 - b1 + 1));
-                    sb1.Append(",");
-                    b1 = split1[0].IndexOf('{', b2);
-                    if (b1 > 0)
+                    sb.Append(parts[0].Substring(start, end - start + 1));
+                    sb.Append(",");
+                    start = parts[0].IndexOf('{', end);
+                    if (start > 0)
                     {
-                        b2 = split1[0].IndexOf('}', b1);
+                        end = parts[0].IndexOf('}', start);
                     }
                     else
                     {
-                        b2 = -1;
+                        end = -1;
                     }
                 }
-                sb1.Length -= 1;
-                sb1.Append("]");
-                var estimation = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(sb1.ToString());
+                sb.Length -= 1;
+                sb.Append("]");
+                var estimation = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(sb.ToString());
                 var ret = new CrossTunnelEstimation();
                 ret.Estimations = new List<CrossTunnelLocation>();
                 CrossTunnelLocation carLoc = null;
@@ -63,27 +63,27 @@ namespace SolsaTo.Helpers
                         }
                     }
                 }
-                sb1.Clear();
-                b1 = split1[1].IndexOf('{');
-                b2 = split1[1].IndexOf('}');
-                sb1.Append("[");
-                while (b1 >= 0 && b2 > b1)
+                sb.Clear();
+                start = parts[1].IndexOf('{');
+                end = parts[1].IndexOf('}');
+                sb.Append("[");
+                while (start >= 0 && end > start)
                 {
-                    sb1.Append(split1[1].Substring(b1, b2 - b1 + 1));
-                    sb1.Append(",");
-                    b1 = split1[1].IndexOf('{', b2);
-                    if (b1 > 0)
+                    sb.Append(parts[1].Substring(start, end - start + 1));
+                    sb.Append(",");
+                    start = parts[1].IndexOf('{', end);
+                    if (start > 0)
                     {
-                        b2 = split1[1].IndexOf('}', b1);
+                        end = parts[1].IndexOf('}', start);
                     }
                     else
                     {
-                        b2 = -1;
+                        end = -1;
                     }
                 }
-                sb1.Length -= 1;
-                sb1.Append("]");
-                ret.Locations = JsonConvert.DeserializeObject<List<CrossTunnelLocationInfo>>(sb1.ToString());
+                sb.Length -= 1;
+                sb.Append("]");
+                ret.Locations = JsonConvert.DeserializeObject<List<CrossTunnelLocationInfo>>(sb.ToString());
                 return ret;
             }
             catch (Exception ex)

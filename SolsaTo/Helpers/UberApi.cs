@@ -207,13 +207,13 @@ public class UberApi : BaseApi
             if (App.RuntimeConfig.IsGhost) {
                 // Random.Next takes an exclusive upper bound, so the delay is 1 or 2 seconds.
                 await Task.Delay(new Random().Next(1, 3) * 1000);
-                var b = new UberEstimatePrices { http_status = HttpStatusCode.OK, http_success = true, prices = new List<Price>() };
-                b.prices.Add(new Price() { display_name = "UberX", ghost_multiplier = plusRange });
-                b.prices.Add(new Price() { display_name = "Black", ghost_multiplier = plusRange });
-                b.prices.Add(new Price() { display_name = "UberXL", ghost_multiplier = plusRange });
-                b.prices.Add(new Price() { display_name = "Assist", ghost_multiplier = plusRange });
-                b.prices.Add(new Price() { display_name = "Comfort", ghost_multiplier = plusRange });
-                return b;
+                var ghostPrices = new UberEstimatePrices { http_status = HttpStatusCode.OK, http_success = true, prices = new List<Price>() };
+                ghostPrices.prices.Add(new Price() { display_name = "UberX", ghost_multiplier = plusRange });
+                ghostPrices.prices.Add(new Price() { display_name = "Black", ghost_multiplier = plusRange });
+                ghostPrices.prices.Add(new Price() { display_name = "UberXL", ghost_multiplier = plusRange });
+                ghostPrices.prices.Add(new Price() { display_name = "Assist", ghost_multiplier = plusRange });
+                ghostPrices.prices.Add(new Price() { display_name = "Comfort", ghost_multiplier = plusRange });
+                return ghostPrices;
             }
 
             var httpClient = GetHttpClient();
