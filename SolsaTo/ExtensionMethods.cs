@@ -191,9 +191,9 @@ namespace SolsaTo
         {
 
             // This epoch has Kind Unspecified. The UTC value is subtracted from it as raw ticks.
-            DateTime sTime = new DateTime(1970, 1, 1, 0, 0, 0, 0);
+            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
             // Floor drops partial seconds, so 1.9 s past the epoch gives 1.
-            return (long)Math.Floor((date.ToUniversalTime() - sTime).TotalSeconds);
+            return (long)Math.Floor((date.ToUniversalTime() - epoch).TotalSeconds);
         }
 
         /// <summary>

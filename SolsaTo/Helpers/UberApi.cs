@@ -192,7 +192,7 @@ public class UberApi : BaseApi
     /// </summary>
     public async Task<UberEstimatePrices> GetEstimatePrices(double lat, double lon, int priceIdx)
     {
-        var plusRange = 1;
+        var ghostMultiplier = 1;
         var responseString = String.Empty;
         long ts_started = DateTimeOffset.Now.ToUnixTimeMilliseconds();
         // The coordinates are written in en-US, so a locale using a comma as decimal separator
@@ -208,11 +208,11 @@ public class UberApi : BaseApi
                 // Random.Next takes an exclusive upper bound, so the delay is 1 or 2 seconds.
                 await Task.Delay(new Random().Next(1, 3) * 1000);
                 var ghostPrices = new UberEstimatePrices { http_status = HttpStatusCode.OK, http_success = true, prices = new List<Price>() };
-                ghostPrices.prices.Add(new Price() { display_name = "UberX", ghost_multiplier = plusRange });
-                ghostPrices.prices.Add(new Price() { display_name = "Black", ghost_multiplier = plusRange });
-                ghostPrices.prices.Add(new Price() { display_name = "UberXL", ghost_multiplier = plusRange });
-                ghostPrices.prices.Add(new Price() { display_name = "Assist", ghost_multiplier = plusRange });
-                ghostPrices.prices.Add(new Price() { display_name = "Comfort", ghost_multiplier = plusRange });
+                ghostPrices.prices.Add(new Price() { display_name = "UberX", ghost_multiplier = ghostMultiplier });
+                ghostPrices.prices.Add(new Price() { display_name = "Black", ghost_multiplier = ghostMultiplier });
+                ghostPrices.prices.Add(new Price() { display_name = "UberXL", ghost_multiplier = ghostMultiplier });
+                ghostPrices.prices.Add(new Price() { display_name = "Assist", ghost_multiplier = ghostMultiplier });
+                ghostPrices.prices.Add(new Price() { display_name = "Comfort", ghost_multiplier = ghostMultiplier });
                 return ghostPrices;
             }
 

@@ -17,7 +17,6 @@ using SolsaTo.ViewModels;
 using Microsoft.IdentityModel.Tokens;
 using System.Security.Claims;
 using SolsaTo.Data;
-using Object = Java.Lang.Object;
 using SolsaTo.Views;
 using SolsaTo.Resx;
 using Microsoft.Maui.Controls;
