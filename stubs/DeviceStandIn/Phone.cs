@@ -309,28 +309,22 @@ public sealed class Phone
     }
 
     /// <summary>Sets the switch of the list row that shows the row text (first switch in the row, or the n-th).</summary>
-    public void SetRowSwitch(string rowText, bool on, int index = 0)
-    {
-        var all = Everything();
-        UiThread.Current.Invoke(() =>
-        {
-            var row = Row(all, rowText);
-            Visible(row).OfType<Switch>().ElementAt(index).IsToggled = on;
-        });
-        Settle();
-    }
+    public void SetRowSwitch(string rowText, bool on, int index = 0) =>
+        OnRow(rowText, row => Visible(row).OfType<Switch>().ElementAt(index).IsToggled = on);
 
     /// <summary>The list reuses the row's view, as a scrolled list does: its binding context is cleared and set again.</summary>
-    public void Reuse(string rowText)
+    public void Reuse(string rowText) => OnRow(rowText, row =>
+    {
+        var item = row.BindingContext;
+        row.BindingContext = null;
+        row.BindingContext = item;
+    });
+
+    /// <summary>Acts on the list row that shows the row text, on the UI thread, then lets the app settle.</summary>
+    void OnRow(string rowText, Action<View> act)
     {
         var all = Everything();
-        UiThread.Current.Invoke(() =>
-        {
-            var row = Row(all, rowText);
-            var item = row.BindingContext;
-            row.BindingContext = null;
-            row.BindingContext = item;
-        });
+        UiThread.Current.Invoke(() => act(Row(all, rowText)));
         Settle();
     }
 
@@ -344,16 +338,8 @@ public sealed class Phone
     }
 
     /// <summary>Picks an entry of the picker in the list row that shows the row text.</summary>
-    public void SetRowPicker(string rowText, int index)
-    {
-        var all = Everything();
-        UiThread.Current.Invoke(() =>
-        {
-            var row = Row(all, rowText);
-            Visible(row).OfType<Picker>().First().SelectedIndex = index;
-        });
-        Settle();
-    }
+    public void SetRowPicker(string rowText, int index) =>
+        OnRow(rowText, row => Visible(row).OfType<Picker>().First().SelectedIndex = index);
 
     IMapSurface Map(string name) => (IMapSurface)(Find(name));
 
